@@ -446,7 +446,7 @@ public sealed class BouncyHatchManager : MonoBehaviour
         bool serverRunning = nm != null && nm.IsListening;
         // The local player always follows the local config, so the change shows at once, before
         // the server's table returns.
-        if (p.type == PlayerData.PlayerType.LocalPlayer)
+        if (p.type == PlayerData.PlayerType.LOCAL_PLAYER)
         {
             return OnForMe.Value;
         }

@@ -105,7 +105,7 @@ namespace SlipSkidGauntlet.BouncyHatch
                 }
                 if (clip == null) return false;
                 _carrier.clip = clip;
-                Plugin.Log.LogInfo($"[{PluginInfo.NAME}] Car radio carrier clip: {clip.name} ({clip.length:F1}s)");
+                Plugin.Log.LogInfo($"[{PluginInfo.PLUGIN_NAME}] Car radio carrier clip: {clip.name} ({clip.length:F1}s)");
             }
             if (_carrier.outputAudioMixerGroup == null)
             {
@@ -116,7 +116,7 @@ namespace SlipSkidGauntlet.BouncyHatch
                 if (musicGroup != null)
                 {
                     _carrier.outputAudioMixerGroup = musicGroup;
-                    Plugin.Log.LogInfo($"[{PluginInfo.NAME}] Car radio routed to the game's '{musicGroup.name}' mixer group (Settings > Music controls it).");
+                    Plugin.Log.LogInfo($"[{PluginInfo.PLUGIN_NAME}] Car radio routed to the game's '{musicGroup.name}' mixer group (Settings > Music controls it).");
                 }
             }
             if (!_carrier.isPlaying) _carrier.Play();
@@ -150,7 +150,7 @@ namespace SlipSkidGauntlet.BouncyHatch
             foreach (var r in KnownRates) { var e = Math.Abs(r - played); if (e < err) { err = e; best = r; } }
             _outRate = best;
             _rateLocked = true;
-            Plugin.Log.LogInfo($"[{PluginInfo.NAME}] Car radio: output rate measured {played:F0} Hz -> {best} Hz");
+            Plugin.Log.LogInfo($"[{PluginInfo.PLUGIN_NAME}] Car radio: output rate measured {played:F0} Hz -> {best} Hz");
         }
 
         private void OnAudioFilterRead(float[] data, int channels)

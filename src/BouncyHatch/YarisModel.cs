@@ -46,7 +46,7 @@ namespace SlipSkidGauntlet.BouncyHatch
                 ImageConversion.LoadImage(_tex, ReadBytes("yaris_tex.png"));
                 _tex.wrapMode = TextureWrapMode.Clamp;
                 _tex.anisoLevel = 4;
-                Plugin.Log.LogInfo($"[{PluginInfo.NAME}] Yaris model loaded: body {_body.vertexCount} verts, wheel {_wheel.vertexCount} verts, texture {_tex.width}x{_tex.height}");
+                Plugin.Log.LogInfo($"[{PluginInfo.PLUGIN_NAME}] Yaris model loaded: body {_body.vertexCount} verts, wheel {_wheel.vertexCount} verts, texture {_tex.width}x{_tex.height}");
                 return true;
             }
             catch (Exception e)
@@ -54,7 +54,7 @@ namespace SlipSkidGauntlet.BouncyHatch
                 // Latches failure, so later Load calls return false at once instead of re-reading
                 // files.
                 _failed = true;
-                Plugin.Log.LogError($"[{PluginInfo.NAME}] Couldn't load the Yaris model: {e}");
+                Plugin.Log.LogError($"[{PluginInfo.PLUGIN_NAME}] Couldn't load the Yaris model: {e}");
                 return false;
             }
         }

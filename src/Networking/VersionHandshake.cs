@@ -151,7 +151,7 @@ namespace SlipSkidGauntlet.Networking
         /// </summary>
         public static void DisconnectLocalClient(string reason)
         {
-            Plugin.Log.LogError($"[{MyPluginInfo.PLUGIN_NAME}] Disconnecting local client to prevent lobby hang: {reason}");
+            Plugin.Log.LogError($"[{PluginInfo.PLUGIN_NAME}] Disconnecting local client to prevent lobby hang: {reason}");
             ShowBanner($"[SlipSkidGauntlet] Disconnected: {reason}", 8f);
 
             NetworkManager nm = NetworkManager.Singleton;
@@ -188,7 +188,7 @@ namespace SlipSkidGauntlet.Networking
                 RegisterMessageHandlers();
 
             _registered = true;
-            Plugin.Log.LogInfo($"[{MyPluginInfo.PLUGIN_NAME}] VersionHandshake attached to NetworkManager.");
+            Plugin.Log.LogInfo($"[{PluginInfo.PLUGIN_NAME}] VersionHandshake attached to NetworkManager.");
         }
 
         private void OnServerStarted()
@@ -296,7 +296,7 @@ namespace SlipSkidGauntlet.Networking
                     yield break;
 
                 // Target id 0 is Netcode's server client id, so the hello goes to the host.
-                SendVersionMessage(nm, HelloChannel, 0, MyPluginInfo.PLUGIN_VERSION);
+                SendVersionMessage(nm, HelloChannel, 0, PluginInfo.PLUGIN_VERSION);
                 yield return new WaitForSeconds(0.5f);
             }
         }
@@ -308,15 +308,15 @@ namespace SlipSkidGauntlet.Networking
                 return;
 
             reader.ReadValueSafe(out string clientVersion);
-            Plugin.Log.LogInfo($"[{MyPluginInfo.PLUGIN_NAME}] Hello from client {senderClientId}: v{clientVersion}");
+            Plugin.Log.LogInfo($"[{PluginInfo.PLUGIN_NAME}] Hello from client {senderClientId}: v{clientVersion}");
 
             // The comparison is an exact string match, so any difference in text is a mismatch. A
             // match is recorded and acknowledged to that sender only.
-            if (clientVersion == MyPluginInfo.PLUGIN_VERSION)
+            if (clientVersion == PluginInfo.PLUGIN_VERSION)
             {
                 _verifiedClients.Add(senderClientId);
-                SendVersionMessage(nm, AckChannel, senderClientId, MyPluginInfo.PLUGIN_VERSION);
-                Plugin.Log.LogInfo($"[{MyPluginInfo.PLUGIN_NAME}] Client {senderClientId} verified (v{clientVersion}).");
+                SendVersionMessage(nm, AckChannel, senderClientId, PluginInfo.PLUGIN_VERSION);
+                Plugin.Log.LogInfo($"[{PluginInfo.PLUGIN_NAME}] Client {senderClientId} verified (v{clientVersion}).");
                 return;
             }
 
@@ -324,14 +324,14 @@ namespace SlipSkidGauntlet.Networking
             // AreAllClientsVerified reports false unless BouncyHatchManager.HeardFrom covers it.
             if (Plugin.EnabledConfig.Value)
             {
-                string reason = $"SlipSkidGauntlet version mismatch: host has v{MyPluginInfo.PLUGIN_VERSION}, you have v{clientVersion}.";
-                Plugin.Log.LogWarning($"[{MyPluginInfo.PLUGIN_NAME}] Rejecting client {senderClientId}: {reason}");
+                string reason = $"SlipSkidGauntlet version mismatch: host has v{PluginInfo.PLUGIN_VERSION}, you have v{clientVersion}.";
+                Plugin.Log.LogWarning($"[{PluginInfo.PLUGIN_NAME}] Rejecting client {senderClientId}: {reason}");
                 nm.DisconnectClient(senderClientId, reason);
             }
             else
             {
                 Plugin.Log.LogInfo(
-                    $"[{MyPluginInfo.PLUGIN_NAME}] Client {senderClientId} has v{clientVersion} (host Enabled=false, allowing join).");
+                    $"[{PluginInfo.PLUGIN_NAME}] Client {senderClientId} has v{clientVersion} (host Enabled=false, allowing join).");
             }
         }
 
@@ -341,7 +341,7 @@ namespace SlipSkidGauntlet.Networking
             // Any ack sets the flag whatever version it carries; the host sends one only after a
             // match.
             _clientAckReceived = true;
-            Plugin.Log.LogInfo($"[{MyPluginInfo.PLUGIN_NAME}] Host acknowledged handshake (v{hostVersion}).");
+            Plugin.Log.LogInfo($"[{PluginInfo.PLUGIN_NAME}] Host acknowledged handshake (v{hostVersion}).");
         }
 
         private IEnumerator WaitForClientHandshake(ulong clientId)
@@ -365,8 +365,8 @@ namespace SlipSkidGauntlet.Networking
                 yield break;
 
             string reason =
-                $"{MyPluginInfo.PLUGIN_NAME} v{MyPluginInfo.PLUGIN_VERSION} is required to join this lobby (no handshake received).";
-            Plugin.Log.LogWarning($"[{MyPluginInfo.PLUGIN_NAME}] Disconnecting unverified/stock client {clientId}: {reason}");
+                $"{PluginInfo.PLUGIN_NAME} v{PluginInfo.PLUGIN_VERSION} is required to join this lobby (no handshake received).";
+            Plugin.Log.LogWarning($"[{PluginInfo.PLUGIN_NAME}] Disconnecting unverified/stock client {clientId}: {reason}");
             nm.DisconnectClient(clientId, reason);
         }
 
@@ -410,7 +410,7 @@ namespace SlipSkidGauntlet.Networking
 
             // For example, a hello sent at 12.3 seconds allows the next one at 13.3.
             _nextHello = Time.unscaledTime + 1f;
-            SendVersionMessage(nm, HelloChannel, 0, MyPluginInfo.PLUGIN_VERSION);
+            SendVersionMessage(nm, HelloChannel, 0, PluginInfo.PLUGIN_VERSION);
         }
 
         private void OnGUI()

@@ -17,7 +17,6 @@ using Menus.UI;
 using Player;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using UnityEngine.Localization;
 
 namespace SlipSkidGauntlet.Patches
 {
@@ -203,7 +202,7 @@ namespace SlipSkidGauntlet.Patches
             brains.Insert(insertAt, brain);
             PandamoniumIndex = insertAt;
 
-            Plugin.Log.LogInfo($"[{PluginInfo.Name}] Added '{PandamoniumName}' under Random in LevelSelect at index {PandamoniumIndex}.");
+            Plugin.Log.LogInfo($"[{PluginInfo.PLUGIN_NAME}] Added '{PandamoniumName}' under Random in LevelSelect at index {PandamoniumIndex}.");
         }
 
         [HarmonyPrefix]
@@ -275,7 +274,7 @@ namespace SlipSkidGauntlet.Patches
             // run the stock handler.
             if (Plugin.CombineTwoMapsConfig.Value && _selectedPair.Count > 0)
             {
-                Plugin.Log.LogInfo($"[{PluginInfo.Name}] Cleared pending Map 1 selection ({_selectedPair[0].name}).");
+                Plugin.Log.LogInfo($"[{PluginInfo.PLUGIN_NAME}] Cleared pending Map 1 selection ({_selectedPair[0].name}).");
                 _selectedPair.Clear();
 
                 // Skip the original ReturnToLobby body.
@@ -370,7 +369,7 @@ namespace SlipSkidGauntlet.Patches
                 // "all levels" gauntlet.
                 if (LevelManager.instance != null && LevelManager.instance.levels != null && LevelManager.instance.levels.Length > 0)
                     Game.GameManager.SelectLevel(LevelManager.instance.levels[0]);
-                Plugin.Log.LogInfo($"[{PluginInfo.Name}] Host selected '{PandamoniumName}' — starting full-map Gauntlet!");
+                Plugin.Log.LogInfo($"[{PluginInfo.PLUGIN_NAME}] Host selected '{PandamoniumName}' — starting full-map Gauntlet!");
                 // The stock Start is skipped and the game is started directly with levels[0]
                 // selected.
                 Game.GameManager.StartGame();
@@ -431,7 +430,7 @@ namespace SlipSkidGauntlet.Patches
                     if (__instance.levelSelectUpdateSfxCollection != null)
                         Sounds.SplitScreenAudio.SplitScreenAudioManager.PlayStaticClip(
                             __instance.levelSelectUpdateSfxCollection, 0f);
-                    Plugin.Log.LogInfo($"[{PluginInfo.Name}] 2-Map Mode: picked Map 1 = '{pick.name}'. Waiting for Map 2.");
+                    Plugin.Log.LogInfo($"[{PluginInfo.PLUGIN_NAME}] 2-Map Mode: picked Map 1 = '{pick.name}'. Waiting for Map 2.");
                     return false;
                 }
 
@@ -439,7 +438,7 @@ namespace SlipSkidGauntlet.Patches
                 // true. It stays filled until SceneManagerPatches copies and clears it when the
                 // level starts.
                 _selectedPair.Add(pick);
-                Plugin.Log.LogInfo($"[{PluginInfo.Name}] 2-Map Mode: picked Map 2 = '{pick.name}'. Launching [{_selectedPair[0].name} -> {_selectedPair[1].name}]!");
+                Plugin.Log.LogInfo($"[{PluginInfo.PLUGIN_NAME}] 2-Map Mode: picked Map 2 = '{pick.name}'. Launching [{_selectedPair[0].name} -> {_selectedPair[1].name}]!");
                 // Map 1 is selected as the game's level, so a vanilla fallback still races Map 1.
                 Game.GameManager.SelectLevel(_selectedPair[0]);
                 Game.GameManager.StartGame();

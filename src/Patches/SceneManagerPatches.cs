@@ -89,13 +89,13 @@ namespace SlipSkidGauntlet.Patches
             // version before a multi-map race starts.
             if (!VersionHandshake.AreAllClientsVerified())
             {
-                Plugin.Log.LogWarning($"[{PluginInfo.Name}] 2-map start: waiting for handshake. {VersionHandshake.Describe()}");
+                Plugin.Log.LogWarning($"[{PluginInfo.PLUGIN_NAME}] 2-map start: waiting for handshake. {VersionHandshake.Describe()}");
 
                 // The first blocked call starts one retry coroutine and cancels this start.
                 if (!_waiting && VersionHandshake.Instance != null)
                 {
                     _waiting = true;
-                    VersionHandshake.ShowBanner($"[{PluginInfo.Name}] Waiting for every player's mod to check in (v{PluginInfo.Version})...", 8f);
+                    VersionHandshake.ShowBanner($"[{PluginInfo.PLUGIN_NAME}] Waiting for every player's mod to check in (v{PluginInfo.PLUGIN_VERSION})...", 8f);
                     VersionHandshake.Instance.StartCoroutine(RetryStart(selectedLevel));
                     return false;
                 }
@@ -133,8 +133,8 @@ namespace SlipSkidGauntlet.Patches
 
             // Example: picks A and B give a payload built from the plugin version and the name
             // list [A, B]; the exact string format belongs to GauntletPayload.
-            string payload = GauntletPayload.Encode(PluginInfo.Version, picks.Select(l => l.name).ToList());
-            Plugin.Log.LogInfo($"[{PluginInfo.Name}] Broadcasting Gauntlet payload: {payload}");
+            string payload = GauntletPayload.Encode(PluginInfo.PLUGIN_VERSION, picks.Select(l => l.name).ToList());
+            Plugin.Log.LogInfo($"[{PluginInfo.PLUGIN_NAME}] Broadcasting Gauntlet payload: {payload}");
             // The original StartLevel is skipped, so the payload goes out through the RPC instead
             // of the selected level's name.
             StartLevelClientRpcMethod.Invoke(SceneManager.instance, new object[] { payload });
@@ -163,7 +163,7 @@ namespace SlipSkidGauntlet.Patches
 
             if (!VersionHandshake.AreAllClientsVerified())
             {
-                string msg = $"[{PluginInfo.Name}] A player's mod never checked in ({VersionHandshake.Describe()}). " +
+                string msg = $"[{PluginInfo.PLUGIN_NAME}] A player's mod never checked in ({VersionHandshake.Describe()}). " +
                              "Starting a normal race on Map 1 instead.";
                 Plugin.Log.LogWarning(msg);
                 VersionHandshake.ShowBanner(msg, 10f);
@@ -172,7 +172,7 @@ namespace SlipSkidGauntlet.Patches
             }
             else
             {
-                Plugin.Log.LogInfo($"[{PluginInfo.Name}] Handshake done, starting 2-map race.");
+                Plugin.Log.LogInfo($"[{PluginInfo.PLUGIN_NAME}] Handshake done, starting 2-map race.");
             }
 
             // Normal path: re-issue StartLevel, now every client has checked

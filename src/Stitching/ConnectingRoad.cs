@@ -136,7 +136,7 @@ namespace SlipSkidGauntlet.Stitching
             // For example, ahead=8 and behind=2 flips travel so the bridge leaves over the emptier
             // side.
             if (ahead > behind) fwd = -fwd;
-            Plugin.Log.LogInfo($"[{Plugin.Name}] Connecting road: finish at {F.position}, finish.forward=" +
+            Plugin.Log.LogInfo($"[{PluginInfo.PLUGIN_NAME}] Connecting road: finish at {F.position}, finish.forward=" +
                                $"{Flat(F.forward)}, road behind={behind} ahead={ahead} -> travel={fwd}");
 
             // The road's height just before the finish line, or the line's own height if there's none.
@@ -168,7 +168,7 @@ namespace SlipSkidGauntlet.Stitching
             // If even the spawn has no road, edgeY is null and the offset becomes 0, so the spawn
             // height itself is lined up.
             float edgeOffY = edgeY.GetValueOrDefault(ySpawn) - ySpawn;
-            Plugin.Log.LogInfo($"[{Plugin.Name}] Connecting road: map 2 road starts {edgeK:F0} m behind its spawn.");
+            Plugin.Log.LogInfo($"[{PluginInfo.PLUGIN_NAME}] Connecting road: map 2 road starts {edgeK:F0} m behind its spawn.");
 
             float width = 14f;
             var finishCol = prevFinish.GetComponent<BoxCollider>();
@@ -238,7 +238,6 @@ namespace SlipSkidGauntlet.Stitching
                         // bridge end and is 4 m wider than the deck.
                         HideInPath(container, res.RoadStart + fwd * 0.5f, roadEnd - fwd * 0.3f, fwd,
                             width + 4f, gy);
-                        es = -1f;
                     }
 
                     if (es > 0f)
@@ -255,16 +254,16 @@ namespace SlipSkidGauntlet.Stitching
                         res.RampLip = new Vector3(0f, lipY, 0f) +
                                       Vector3.ProjectOnPlane(res.RoadStart + fwd * lipK, Vector3.up);
                         Plugin.Log.LogInfo(
-                            $"[{Plugin.Name}] Connecting road: map 2 start is walled ({ymax - gy:F1} m high from " +
+                            $"[{PluginInfo.PLUGIN_NAME}] Connecting road: map 2 start is walled ({ymax - gy:F1} m high from " +
                             $"{es:F0} m), ending in a {lipL:F0} m kicker ramp.");
                     }
 
                     // The deck material and layer are sampled 3 m back from the finish, on map 1's
                     // road.
                     Build(res, roadY, F.position - fwd * 3f);
-                    Plugin.Log.LogInfo($"[{Plugin.Name}] Connecting road: {res.RoadStart} -> {res.RoadEnd}, " +
+                    Plugin.Log.LogInfo($"[{PluginInfo.PLUGIN_NAME}] Connecting road: {res.RoadStart} -> {res.RoadEnd}, " +
                                        $"map2 start line now {S.position}, spawn {spawn.position}");
-                    Plugin.Log.LogInfo($"[{Plugin.Name}] Connecting road: gap={gap:F0} m, rise={dy:F0} m, " +
+                    Plugin.Log.LogInfo($"[{PluginInfo.PLUGIN_NAME}] Connecting road: gap={gap:F0} m, rise={dy:F0} m, " +
                                        $"width={width:F1} m, yaw={yaw:F1} deg.");
                     // Set only after Build, so the caller sees a result only once the pieces
                     // exist.
@@ -276,7 +275,7 @@ namespace SlipSkidGauntlet.Stitching
             // starting pose.
             container.transform.position = home;
             container.transform.RotateAround(S.position, Vector3.up, -yaw);
-            Plugin.Log.LogWarning($"[{Plugin.Name}] Connecting road: no clear spot within {MaxGap} m, using the warp instead.");
+            Plugin.Log.LogWarning($"[{PluginInfo.PLUGIN_NAME}] Connecting road: no clear spot within {MaxGap} m, using the warp instead.");
         }
 
         private static void HideInPath(GameObject container, Vector3 a, Vector3 b, Vector3 fwd,
@@ -308,7 +307,7 @@ namespace SlipSkidGauntlet.Stitching
                 foreach (var col in m.GetComponents<Collider>()) col.enabled = false;
                 n++;
             }
-            Plugin.Log.LogInfo($"[{Plugin.Name}] Connecting road: hid {n} map 2 pieces in the road's path.");
+            Plugin.Log.LogInfo($"[{PluginInfo.PLUGIN_NAME}] Connecting road: hid {n} map 2 pieces in the road's path.");
         }
 
         /// <summary>
@@ -337,7 +336,7 @@ namespace SlipSkidGauntlet.Stitching
             }
 
             // With no hit, layer 0 and no material are used.
-            Plugin.Log.LogInfo($"[{Plugin.Name}] Connecting road look: material={(mat != null ? mat.name : "none")}, layer={LayerMask.LayerToName(layer)}");
+            Plugin.Log.LogInfo($"[{PluginInfo.PLUGIN_NAME}] Connecting road look: material={(mat != null ? mat.name : "none")}, layer={LayerMask.LayerToName(layer)}");
 
             var root = new GameObject("Gauntlet_ConnectingRoad");
             // RoadLayerFix is given the same sample point used for the look.
@@ -422,7 +421,7 @@ namespace SlipSkidGauntlet.Stitching
                         n++;
                     }
                 }
-                Plugin.Log.LogInfo($"[{Plugin.Name}] Connecting road: cloned '{under.name}' x{n} (piece length {pieceLen:F1} m).");
+                Plugin.Log.LogInfo($"[{PluginInfo.PLUGIN_NAME}] Connecting road: cloned '{under.name}' x{n} (piece length {pieceLen:F1} m).");
             }
             if (n == 0)
                 Piece("Deck", mid - up * 2.02f, new Vector3(r.Width, 4f, len + 2f), true);

@@ -13,7 +13,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using BepInEx.Bootstrap;
 using BepInEx.Logging;
 using Game;
 using Game.Levels;
@@ -624,7 +623,7 @@ namespace SlipSkidGauntlet.Stitching
             // Only local players are marked as having loaded the map.
             foreach (PlayerData playerData in PlayerManager.instance.players)
             {
-                if (playerData.type == PlayerData.PlayerType.LOCAL)
+                if (playerData.type == PlayerData.PlayerType.LOCAL_PLAYER)
                 {
                     playerData.loadedMap.Value = true;
                 }

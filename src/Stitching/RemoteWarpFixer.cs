@@ -62,7 +62,7 @@ namespace SlipSkidGauntlet.Stitching
                             body.velocity, body.angularVelocity);
 
                         Plugin.Log.LogInfo(
-                            $"[{PluginInfo.Name}] Snapped {player.DisplayNameRaw}'s car body after a " +
+                            $"[{PluginInfo.PLUGIN_NAME}] Snapped {player.DisplayNameRaw}'s car body after a " +
                             $"{Vector3.Distance(pos, prev):F0} m warp.");
                     }
                 }
