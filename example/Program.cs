@@ -4,9 +4,10 @@
  * the plug-in's folder in BepInEx/plugins are made when missing), loads SlipSkidGauntlet.Plugin on
  * a persistent manager object, makes the game's managers (networking, game, scenes, four stock
  * levels, level select, one local player with a car, a main camera and a playing music source),
- * joins --join ADDRESS:PORT or waits for the dev command `host` (on --port N, default 7777), gives
- * every connected peer a remote car, then runs about 60 engine frames a second until Ctrl+C or
- * --frames N. The tests load the plug-in and the game through the same methods.
+ * joins --join ADDRESS:PORT (printing the reason when the host drops it) or waits for the dev
+ * command `host` (on --port N, default 7777), gives every connected peer a remote car, then runs
+ * about 60 engine frames a second until Ctrl+C or --frames N. The tests load the plug-in and the
+ * game through the same methods.
  */
 using System;
 using System.Diagnostics;
@@ -55,6 +56,7 @@ public static class ExampleGame
             net.ConnectAddress = join.Substring(0, join.LastIndexOf(':'));
             net.Port = ushort.Parse(join.Substring(join.LastIndexOf(':') + 1));
             Console.WriteLine(net.StartClient() ? $"Joining {join}" : $"Could not reach {join}");
+            net.OnClientDisconnectCallback += _ => Console.WriteLine($"Disconnected by the host: {net.DisconnectReason}");
         }
 
         bool stop = false;
@@ -106,6 +108,10 @@ public static class ExampleGame
         levelSelect.levelSelectElementPrefab.transform.SetParent(levelSelect.transform);
         levelSelect.levelElementContainer = new GameObject("LevelCards").transform;
         levelSelect.levelElementContainer.SetParent(levelSelect.transform);
+        levelSelect.mainLevelTitleLabel = levelSelect.gameObject.AddComponent<Menus.UI.TextLabel>();
+        levelSelect.isLockedLevelLabel = levelSelect.gameObject.AddComponent<Menus.UI.TextLabel>();
+        levelSelect.meshLevelPreviewImage = levelSelect.gameObject.AddComponent<Menus.UI.ImageGraphic>();
+        levelSelect.levelSelectUpdateSfxCollection = ScriptableObject.CreateInstance<Sounds.SfxCollection>();
 
         AddPlayer("Player", PlayerData.PlayerType.LOCAL_PLAYER, 0);
         var camera = Persistent("Main Camera").AddComponent<Camera>();

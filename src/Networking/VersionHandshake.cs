@@ -249,6 +249,7 @@ namespace SlipSkidGauntlet.Networking
             if (nm.IsClient && !nm.IsServer && clientId == nm.LocalClientId)
             {
                 _clientAckReceived = false;
+                _nextHello = Time.unscaledTime + 2.5f;
                 StartCoroutine(SendClientHelloWithRetry());
                 return;
             }

@@ -326,7 +326,7 @@ namespace SlipSkidGauntlet.Stitching
                 LevelDefinition segDef = FindLevelDefinitionInScene(segScene);
                 // A skipped segment leaves activeFinish unchanged, so the next level joins to the
                 // last good finish.
-                if (segDef == null || segDef.startLine == null || activeFinish == null)
+                if (segDef == null || segDef.startLine == null || segDef.finishLine == null || activeFinish == null)
                 {
                     Plugin.Log.LogWarning($"[{PluginInfo.PLUGIN_NAME}] Skipping and unloading '{segLevel.name}': missing LevelDefinition/StartLine/FinishLine.");
                     yield return SceneManager.UnloadSceneAsync(segScene);

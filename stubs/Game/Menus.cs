@@ -62,15 +62,15 @@ namespace Menus
         /// <summary>Sound played when the selection changes.</summary>
         public SfxCollection levelSelectUpdateSfxCollection;
 
-        /// <summary>Makes a card per stock level, then the Random card, and selects the first.</summary>
+        /// <summary>Makes a card per stock level, then the Random card (if any), and selects the first.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void BuildUI()
         {
             foreach (var element in _levelElements) Destroy(element.gameObject);
             _levelElements.Clear();
             foreach (var level in LevelManager.instance.levels) AddElement(level);
-            _randomLevelIndex = _levelElements.Count;
-            AddElement(LevelManager.instance.randomLevel);
+            _randomLevelIndex = LevelManager.instance.randomLevel != null ? _levelElements.Count : -1;
+            if (_randomLevelIndex >= 0) AddElement(LevelManager.instance.randomLevel);
             SelectLevel(0);
         }
 
