@@ -23,8 +23,8 @@ namespace SlipSkidGauntlet.Networking
         /// </summary>
         public static string Encode(string version, List<string> mapNames)
         {
-            var parts = new[] { Prefix, version ?? string.Empty }.Concat(mapNames);
-            return string.Join(Separator.ToString(), parts.Select(p => p == Prefix ? p : Uri.EscapeDataString(p)));
+            var parts = new[] { version }.Concat(mapNames).Select(Uri.EscapeDataString);
+            return Prefix + Separator + string.Join(Separator.ToString(), parts);
         }
 
         /// <summary>

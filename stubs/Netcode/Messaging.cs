@@ -26,9 +26,6 @@ namespace Unity.Netcode
         /// <summary>Sets the handler for a name, replacing any earlier one.</summary>
         public void RegisterNamedMessageHandler(string name, HandleNamedMessageDelegate callback) => _handlers[name] = callback;
 
-        /// <summary>Removes the handler for a name.</summary>
-        public void UnregisterNamedMessageHandler(string name) => _handlers.Remove(name);
-
         /// <summary>Sends the writer's bytes to one client (a client can reach only the server, id 0; a host can send to itself).</summary>
         public void SendNamedMessage(string messageName, ulong clientId, FastBufferWriter messageStream,
             NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)

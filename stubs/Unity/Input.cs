@@ -109,8 +109,6 @@ namespace UnityEngine.InputSystem
             public bool started => phase == InputActionPhase.Started;
             /// <summary>True in the Performed phase.</summary>
             public bool performed => phase == InputActionPhase.Performed;
-            /// <summary>True in the Canceled phase.</summary>
-            public bool canceled => phase == InputActionPhase.Canceled;
             /// <summary>The value as T (default when it is not a T).</summary>
             public T ReadValue<T>() where T : struct => _value is T v ? v : default;
         }
@@ -122,8 +120,6 @@ namespace UnityEngine.InputSystem.Controls
     /// <summary>A button; both flags are set by the caller.</summary>
     public class ButtonControl : InputControl
     {
-        /// <summary>Held down.</summary>
-        public bool isPressed { get; set; }
         /// <summary>Went down this frame; cleared at the end of each engine frame.</summary>
         public bool wasPressedThisFrame { get; set; }
     }

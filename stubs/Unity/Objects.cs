@@ -29,9 +29,6 @@ namespace UnityEngine
             set => _name = value;
         }
 
-        /// <summary>A number unique to this object.</summary>
-        public int GetInstanceID() => _id;
-
         private static bool Dead(Object o) => ReferenceEquals(o, null) || o.destroyed;
 
         public static bool operator ==(Object a, Object b) => Dead(a) || Dead(b) ? Dead(a) && Dead(b) : ReferenceEquals(a, b);
@@ -161,10 +158,6 @@ namespace UnityEngine
 
         /// <summary>Starts a coroutine; it runs to its first yield at once.</summary>
         public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartCoroutine(this, routine);
-        /// <summary>Stops a coroutine started by this behaviour.</summary>
-        public void StopCoroutine(Coroutine routine) => routine?.Stop();
-        /// <summary>Stops every coroutine of this behaviour.</summary>
-        public void StopAllCoroutines() => Engine.StopCoroutines(this);
         /// <summary>Calls the named method after time seconds.</summary>
         public void Invoke(string methodName, float time) =>
             StartCoroutine(Delayed(methodName, time));

@@ -53,8 +53,6 @@ namespace UnityEngine
         public Vector3 velocity { get; set; }
         /// <summary>Angular velocity in radians per second.</summary>
         public Vector3 angularVelocity { get; set; }
-        /// <summary>Moved by code only.</summary>
-        public bool isKinematic { get; set; }
     }
 
     /// <summary>Whether queries hit triggers.</summary>

@@ -140,16 +140,10 @@ namespace UnityEngine
         public Texture GetTexture(string name) => _props.TryGetValue(name, out var v) ? v as Texture : null;
         /// <summary>Sets a texture property.</summary>
         public void SetTexture(string name, Texture value) => _props[name] = value;
-        /// <summary>A float property (0 when unset).</summary>
-        public float GetFloat(string name) => _props.TryGetValue(name, out var v) && v is float f ? f : 0f;
         /// <summary>Sets a float property.</summary>
         public void SetFloat(string name, float value) => _props[name] = value;
-        /// <summary>Turns a shader keyword on.</summary>
-        public void EnableKeyword(string keyword) => _keywords.Add(keyword);
         /// <summary>Turns a shader keyword off.</summary>
         public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-        /// <summary>True when a shader keyword is on.</summary>
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
     }
 
     /// <summary>Base of textures.</summary>
@@ -177,9 +171,6 @@ namespace UnityEngine
 
         /// <summary>A texture of the given size and format.</summary>
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) => Resize(width, height);
-
-        /// <summary>False once Apply was told to drop the CPU copy.</summary>
-        public bool isReadable => pixels != null;
 
         internal void Resize(int w, int h)
         {

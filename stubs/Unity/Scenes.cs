@@ -43,14 +43,8 @@ namespace UnityEngine.SceneManagement
 
         /// <summary>The scene's name.</summary>
         public string name => data?.name;
-        /// <summary>True while the scene is loaded.</summary>
-        public bool isLoaded => data != null && data.loaded;
         /// <summary>Unique number of the scene.</summary>
         public int handle => data?.handle ?? 0;
-        /// <summary>True for a handle to a real scene.</summary>
-        public bool IsValid() => data != null;
-        /// <summary>Number of root objects.</summary>
-        public int rootCount => data?.roots.Count ?? 0;
         /// <summary>The root objects in order.</summary>
         public GameObject[] GetRootGameObjects() => data?.roots.Select(t => t.gameObject).ToArray() ?? new GameObject[0];
 

@@ -188,9 +188,6 @@ namespace UnityEngine
 
         private List<Transform> Siblings => _parent != null ? _parent.children : gameObject.sceneData.roots;
 
-        /// <summary>Index among its siblings (or among the scene roots).</summary>
-        public int GetSiblingIndex() => Siblings.IndexOf(this);
-
         /// <summary>Moves to the given index among its siblings.</summary>
         public void SetSiblingIndex(int index)
         {

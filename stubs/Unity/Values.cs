@@ -136,10 +136,6 @@ namespace UnityEngine
         public bool Contains(Vector3 p) =>
             p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
 
-        /// <summary>True when the boxes overlap.</summary>
-        public bool Intersects(Bounds b) =>
-            min.x <= b.max.x && max.x >= b.min.x && min.y <= b.max.y && max.y >= b.min.y && min.z <= b.max.z && max.z >= b.min.z;
-
         /// <summary>"Center: c, Extents: e".</summary>
         public override string ToString() => $"Center: {center}, Extents: {extents}";
     }
@@ -162,19 +158,6 @@ namespace UnityEngine
         public static int NameToLayer(string layerName) => string.IsNullOrEmpty(layerName) ? -1 : Array.IndexOf(Names, layerName);
         /// <summary>Name of a layer index, or "".</summary>
         public static string LayerToName(int layer) => layer >= 0 && layer < Names.Length ? Names[layer] : "";
-
-        /// <summary>Mask with the named layers' bits set.</summary>
-        public static int GetMask(params string[] layerNames)
-        {
-            int m = 0;
-            foreach (var n in layerNames)
-            {
-                int l = NameToLayer(n);
-                m |= l >= 0 ? 1 << l : 0;
-            }
-
-            return m;
-        }
     }
 
     /// <summary>Console logging.</summary>
