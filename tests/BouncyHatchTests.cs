@@ -1,7 +1,8 @@
 /*
  * The bouncing hatchback and its music: choosing the look (F7, the car selection pills, the `yaris`
- * command), the restyle of the local car and of a lobby preview (the placeholders, the OBJ reader,
- * the fit, the tint, the beat, the wheels), and the song (WAV and MP3 decoding, the radio's
+ * command, pressed and clicked as typed lines of example/'s input), the restyle of the local car and
+ * of its lobby preview (the placeholders, the OBJ reader, the fit, the model's texture and the
+ * player's colour, the beat, the wheels), and the song (WAV and MP3 decoding, the radio's
  * rendering, the borrowed carrier and the distance mix).
  */
 using System;
@@ -17,10 +18,8 @@ using Menus.UI;
 using Player;
 using SlipSkidGauntlet.BouncyHatch;
 using Sounds.SplitScreenAudio;
-using UI.UnlockableContentGrid;
 using UnityEngine;
 using UnityEngine.Audio;
-using UnityEngine.InputSystem;
 using Xunit;
 using Object = UnityEngine.Object;
 
@@ -34,19 +33,17 @@ namespace SlipSkidGauntlet.Tests
         public void F7ThePillsAndTheYarisCommandChooseTheLookAndSaveIt()
         {
             TestGame.Start();
-            Keyboard.current = new Keyboard();
-            Keyboard.current.f7Key.wasPressedThisFrame = true;
+            ExampleGame.Press("f7");
             TestGame.Frames(1);
             Assert.True(BouncyHatchManager.OnForMe.Value);
             Assert.Contains("OnForMe = true", File.ReadAllText(Cfg));
-            OpenSelector(true);
             Click(880, 92);
             Assert.False(BouncyHatchManager.OnForMe.Value);
             Assert.Contains("OnForMe = false", File.ReadAllText(Cfg));
             File.AppendAllText(Path.Combine(Paths.PluginPath, PluginInfo.PLUGIN_NAME, "devcmd.txt"), "yaris on\n");
             TestGame.Frames(31);
             Assert.True(BouncyHatchManager.OnForMe.Value);
-            Keyboard.current.f7Key.wasPressedThisFrame = true;
+            ExampleGame.Press("f7");
             TestGame.Frames(1);
             Assert.False(BouncyHatchManager.OnForMe.Value);
         }
@@ -55,9 +52,11 @@ namespace SlipSkidGauntlet.Tests
         public void ThePillsTakeALeftClickOnlyWhileTheSelectorIsOpenAndOnlyOnAPill()
         {
             TestGame.Start();
-            OpenSelector(false);
+            Game.SceneManager.GoToLevelSelect();
+            TestGame.Frames(16);
             Click(1000, 92);
-            OpenSelector(true);
+            Game.SceneManager.GoToLobby();
+            TestGame.Frames(16);
             Click(960, 92);
             Click(1000, 1080 - 92);
             Assert.False(BouncyHatchManager.OnForMe.Value);
@@ -85,6 +84,7 @@ namespace SlipSkidGauntlet.Tests
             TestGame.Frames(31);
             Assert.False(yaris.gameObject.activeSelf);
             Assert.All(meshes, r => Assert.True(r.enabled));
+            Object.Destroy(PlayerManager.instance.players[0].gameObject);
             PlayerManager.instance.players.Clear();
             TestGame.Frames(31);
             Assert.Empty((IDictionary)Field(typeof(BouncyHatchManager), "_cars").GetValue(BouncyHatchManager.Instance));
@@ -149,13 +149,11 @@ namespace SlipSkidGauntlet.Tests
         }
 
         [Fact]
-        public void TheTintMultipliesThePaintWhereAlphaMasksItAndIsCachedPerColour()
+        public void TheBodyWearsTheModelsTextureTintedByThePlayersColourWhereAlphaMasksItCachedPerColour()
         {
             TestGame.Start();
-            var paint = LocalCar().Find("Body").GetComponent<Renderer>().sharedMaterial;
-            paint.SetTexture("_BaseMap", null);
-            var colour = new Color32(104, 208, 52, 255);
-            paint.SetColor("_PlayerPrimaryColor", colour);
+            var player = PlayerManager.instance.players[0];
+            var yellow = new Color32(250, 200, 30, 255);
             ResetModel();
             var src = Enumerable.Repeat(new Color32(208, 208, 208, 255), 64).ToArray();
             src[1] = new Color32(100, 60, 20, 0);
@@ -169,16 +167,19 @@ namespace SlipSkidGauntlet.Tests
                 BouncyHatchManager.OnForMe.Value = true;
                 TestGame.Frames(2);
                 var body = LocalCar().Find("BouncyHatch_Yaris/BouncyHatch_Body").GetComponent<Renderer>().sharedMaterial;
-                var red = body.GetTexture("_BaseMap");
-                Assert.Equal("YarisTex_68D034", red.name);
-                Assert.Equal(new[] { colour, new Color32(100, 60, 20, 255), new Color32(155, 208, 129, 255) }, _grabbed.Take(3));
-                paint.SetColor("_PlayerPrimaryColor", new Color(0f, 0f, 1f));
+                Assert.Same(YarisModel.Texture, body.GetTexture("_BaseMap"));
+                player.SetPrimaryColor(2);
                 TestGame.Frames(31);
-                Assert.Equal("YarisTex_0000FF", body.GetTexture("_BaseMap").name);
-                paint.SetColor("_PlayerPrimaryColor", colour);
+                var tinted = body.GetTexture("_BaseMap");
+                Assert.Equal("YarisTex_FAC81E", tinted.name);
+                Assert.Equal(new[] { yellow, new Color32(100, 60, 20, 255), new Color32(229, 203, 118, 255) }, _grabbed.Take(3));
+                player.SetPrimaryColor(5);
+                TestGame.Frames(31);
+                Assert.Equal("YarisTex_963CC8", body.GetTexture("_BaseMap").name);
+                player.SetPrimaryColor(10);
                 _grabbed = null;
                 TestGame.Frames(31);
-                Assert.Same(red, body.GetTexture("_BaseMap"));
+                Assert.Same(tinted, body.GetTexture("_BaseMap"));
                 Assert.Null(_grabbed);
             }
             finally
@@ -365,20 +366,12 @@ namespace SlipSkidGauntlet.Tests
         {
             TestGame.Start();
             WriteSong();
-            var player = PlayerManager.instance.players[0];
-            player.playerNetworking.carController.car = null;
-            var row = new GameObject("Row").AddComponent<PlayerInLobby>();
-            var preview = new GameObject("Preview").transform;
-            preview.SetParent(row.transform);
-            row.carBody = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            row.carBody.transform.SetParent(preview);
-            row.carRenderer = GameObject.CreatePrimitive(PrimitiveType.Cube).GetComponent<Renderer>();
-            row.carRenderer.transform.SetParent(row.transform);
-            Field(typeof(PlayerInLobby), "_player").SetValue(row, player);
+            PlayerManager.instance.players[0].playerNetworking.carController.car = null;
+            var row = Object.FindObjectOfType<PlayerInLobby>();
             BouncyHatchManager.OnForMe.Value = true;
             WaitFor("music decoded");
-            Assert.True(preview.GetComponent<BouncyHatchCar>().IsPreview);
-            Assert.False(row.carBody.GetComponent<Renderer>().enabled || row.carRenderer.enabled);
+            Assert.True(row.carBody.transform.parent.GetComponent<BouncyHatchCar>().IsPreview);
+            Assert.False(row.carRenderer.enabled);
             Assert.Equal(0.55f * 0.35f, Listen().gain, 3);
             Object.Destroy(Camera.main.gameObject);
             Assert.Equal(0.55f * 0.35f, Listen().gain, 3);
@@ -405,20 +398,10 @@ namespace SlipSkidGauntlet.Tests
             ((IDictionary)Field(typeof(YarisModel), "_tinted").GetValue(null)).Clear();
         }
 
-        private static void OpenSelector(bool open)
-        {
-            var selector = new GameObject("Selector").AddComponent<UnlockablePlayerCustomizationSelector>();
-            selector.rootContainer = new GameObject("Root");
-            selector.rootContainer.SetActive(open);
-            TestGame.Frames(16);
-        }
-
-        /// <summary>A left click at a screen point (origin bottom-left).</summary>
+        /// <summary>A left click at a screen point (origin bottom-left), typed as example/'s input.</summary>
         private static void Click(float x, float y)
         {
-            Mouse.current ??= new Mouse();
-            Mouse.current.position.value = new Vector2(x, y);
-            Mouse.current.leftButton.wasPressedThisFrame = true;
+            ExampleGame.Press($"click {x} {y}");
             TestGame.Frames(1);
         }
 

@@ -62,7 +62,7 @@ namespace SlipSkidGauntlet.Tests
             Run("tofinish");
 
             var car = Game.GameManager.Players[0].playerNetworking.carController;
-            Assert.True(Vector3.Distance(new Vector3(-8f, 7f, 100f), car.sphereRigidbody.position) < 1e-3f, car.sphereRigidbody.position.ToString());
+            Assert.Contains("[DEV] car -> (-8.00, 7.00, 100.00) heading (1.00, 0.00, 0.00) at Finish", TestGame.Log);
             Assert.True(Vector3.Distance(new Vector3(25f, 0f, 0f), car.sphereRigidbody.velocity) < 1e-3f);
             Assert.Contains("PROFILE -4:4.50(Cube) ", TestGame.Log);
             Assert.Contains("[DEV] NEAR Cube trig=False on=True layer=RoadCombined", TestGame.Log);

@@ -3,6 +3,7 @@
  * and Back presses (Pandamonium, the two-map pick), the StartLevel broadcast with its mode order,
  * map list and handshake wait, and the payload load on every peer, all through the plug-in's
  * patches on the game's stand-in (a bare TCP peer or host plays the other side of the network).
+ * Moves and presses are typed lines (example/'s input) from the local player's keyboard.
  */
 using System;
 using System.Collections.Generic;
@@ -28,7 +29,6 @@ namespace SlipSkidGauntlet.Tests
     {
         private const string Panda = LevelSelectPatches.PandamoniumName;
         private const string AllMaps = "Mini -> Gold Circuit -> Canyon Run -> Harbour Loop";
-        private static InputDevice _pad;
 
         [Fact]
         public void PandamoniumCardSitsAfterRandomAndShowsItselfWhenSelected()
@@ -38,8 +38,8 @@ namespace SlipSkidGauntlet.Tests
             Assert.Contains($"Added '{Panda}' under Random in LevelSelect at index 5.", TestGame.Log);
             Assert.Equal("Mini,Gold Circuit,Canyon Run,Harbour Loop,Random," + Panda, Cards(ls));
             ls.meshLevelPreviewImage.color = Color.black;
-            ls.OnPlayerNavigate(Ctx(0f, 1f));
-            Assert.Equal(Panda, ls.mainLevelTitleLabel.text);
+            ExampleGame.Press("up");
+            Assert.Contains("Level select: " + Panda, TestGame.Log);
             Assert.False(ls.isLockedLevelLabel.enabled);
             Assert.Equal(ls.defaultPreviewColor, ls.meshLevelPreviewImage.color);
         }
@@ -50,9 +50,9 @@ namespace SlipSkidGauntlet.Tests
             TestGame.Start();
             var ls = Screen(host: false);
             ls.SelectLevel(5);
-            ls.OnPlayerNavigate(Ctx(0f, -1f));
+            ExampleGame.Press("down");
             Assert.Equal("Mini", ls.mainLevelTitleLabel.text);
-            ls.OnPlayerNavigate(Ctx(0f, -1f));
+            ExampleGame.Press("down");
             ls.OnPlayerNavigate(Ctx(1f, 0.5f));
             ls.OnPlayerNavigate(Ctx(0f, -1f, new InputDevice()));
             Assert.Equal("Gold Circuit", ls.mainLevelTitleLabel.text);
@@ -116,7 +116,7 @@ namespace SlipSkidGauntlet.Tests
             {
                 Press(ls, 2);
                 Press(ls, 2);
-                TestGame.Frames(2);
+                BackToTheScreen();
             }
             Assert.Equal(8, TestGame.Log.Split("Loading Gauntlet (2 maps)").Length - 1);
             Assert.False(Launched("Mini -> Mini") || Launched("Gold Circuit -> Gold Circuit"));
@@ -128,11 +128,16 @@ namespace SlipSkidGauntlet.Tests
             TestGame.Start();
             var ls = Screen();
             Press(ls, 0);
-            ls.ReturnToLobby(Ctx());
+            ExampleGame.Press("back");
             Assert.Null(LevelSelectPatches.PendingFirstMapName);
             Assert.Equal(GameManager.GameState.LEVEL_SELECT, GameManager.instance.networkVariables.state.Value);
-            ls.ReturnToLobby(Ctx());
+            ExampleGame.Press("back");
             Assert.Equal(GameManager.GameState.LOBBY, GameManager.instance.networkVariables.state.Value);
+            ExampleGame.Press("start");
+            ExampleGame.Press("jump");
+            Assert.Null(GameManager.instance.selectedLevel);
+            Assert.Contains("'start': not on the level select screen.", TestGame.Log);
+            Assert.Contains("Unknown input 'jump'", TestGame.Log);
         }
 
         [Fact]
@@ -169,7 +174,7 @@ namespace SlipSkidGauntlet.Tests
             Press(ls, 0);
             Press(ls, 1);
             Assert.True(Launched("Mini -> Gold Circuit"));
-            TestGame.Frames(2);
+            BackToTheScreen();
             Press(ls, 5);
             Assert.True(Launched(AllMaps));
         }
@@ -256,7 +261,7 @@ namespace SlipSkidGauntlet.Tests
             Assert.DoesNotContain("Loading Gauntlet", TestGame.Log);
         }
 
-        // Hosts (or not), gives the local player a device and opens the level select screen.
+        // Hosts (or not) and opens the level select screen.
         private static LevelSelect Screen(bool host = true)
         {
             if (host)
@@ -264,18 +269,24 @@ namespace SlipSkidGauntlet.Tests
                 TestGame.Net.Port = 0;
                 Assert.True(TestGame.Net.StartHost());
             }
-            GameManager.Players[0].device = _pad = new InputDevice();
             Game.SceneManager.GoToLevelSelect();
             return UnityEngine.Object.FindObjectOfType<LevelSelect>();
         }
 
-        private static InputAction.CallbackContext Ctx(float x = 0f, float y = 0f, InputDevice device = null) =>
-            new InputAction.CallbackContext(InputActionPhase.Performed, device ?? _pad, new Vector2(x, y));
+        private static InputAction.CallbackContext Ctx(float x, float y, InputDevice device = null) =>
+            new InputAction.CallbackContext(InputActionPhase.Performed, device ?? Keyboard.current, new Vector2(x, y));
 
         private static void Press(LevelSelect ls, int card)
         {
             ls.SelectLevel(card);
-            ls.StartGame(Ctx());
+            ExampleGame.Press("start");
+        }
+
+        // Lets the started race load, then returns to the level select screen.
+        private static void BackToTheScreen()
+        {
+            TestGame.Frames(30);
+            Game.SceneManager.GoToLevelSelect();
         }
 
         private static string Cards(LevelSelect ls) => string.Join(",", Enumerable.Range(0, ls.levelElementContainer.childCount)

@@ -1,8 +1,9 @@
 /*
  * Multiplayer over the loopback transport: the version handshake (hello, ack, resends, refusal of
- * another version, the hello timeout, the reset when a session stops) and the hatchback choices
- * (the host's table sent to every client without ids that left, a client's copy replaced by each
- * table and cleared on stop).
+ * another version, the hello timeout, the reset when a session stops), the hatchback choices (the
+ * host's table sent to every client without ids that left and shown on each other player's car on
+ * every copy, a client's copy replaced by each table and cleared on stop), and a level start that
+ * reaches a client in the same breath as its id.
  * The test process hosts through the dev command `host` or joins a bare host; the other side is a
  * second copy of example/ or a bare peer speaking the stand-in's wire protocol.
  */
@@ -53,7 +54,7 @@ namespace SlipSkidGauntlet.Tests
         }
 
         [Fact]
-        public void HatchbackChoicesReachTheJoiningCopyAndTheHost()
+        public void HatchbackChoicesReachTheOtherPlayersCarsOnEveryCopyAndALeaverTakesItsCar()
         {
             TestGame.Start();
             Host();
@@ -62,9 +63,17 @@ namespace SlipSkidGauntlet.Tests
             try
             {
                 Assert.True(Until(() => Read(output).Contains("Host acknowledged"), 30), Read(output));
-                File.AppendAllText(Cmd(TestGame.Folder), "yaris on\n");
-                // The copy's own choice is off, so a hatchback built there is the host's car.
-                Assert.True(Until(() => Read(output).Contains("Yaris built on Car")));
+                var peer = Join();
+                peer.Say(State, new byte[] { 1 });
+                // The copy's own choice and the host's are off, so a hatchback built there is client 2's car.
+                Assert.True(Until(() => Read(output).Contains("Yaris built on Car")), Read(output));
+                peer.Dispose();
+                Assert.True(Until(() => TestGame.Net.ConnectedClientsIds.Count == 2));
+                Thread.Sleep(300);
+                File.AppendAllText(Cmd(TestGame.Folder + "-copy"), "hatch\n");
+                Assert.True(Until(() => Read(output).Contains("> hatch")));
+                Thread.Sleep(300);
+                Assert.DoesNotContain("hatch on", Read(output));
 
                 File.AppendAllText(Cmd(TestGame.Folder + "-copy"), "yaris on\n");
                 var remote = Game.PlayerManager.instance.players.Single(p => p.type == PlayerData.PlayerType.NETWORK_PLAYER);
@@ -137,6 +146,16 @@ namespace SlipSkidGauntlet.Tests
             int acked = Settled(() => host.Named(Hello).Count);
             TestGame.Frames(30, 0.1f);
             Assert.Equal(acked, Settled(() => host.Named(Hello).Count));
+        }
+
+        [Fact]
+        public void AClientLoadsALevelStartThatArrivesWithItsIdBeforeItsFirstFrame()
+        {
+            TestGame.Start();
+            using var host = BareHost("Canyon Run");
+            TestGame.Frames(1);
+
+            Assert.Equal("Level_CanyonRun", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
         }
 
         [Fact]
@@ -232,8 +251,8 @@ namespace SlipSkidGauntlet.Tests
             return peer;
         }
 
-        /// <summary>A bare host the test's game joins as client 1.</summary>
-        private static Peer BareHost()
+        /// <summary>A bare host the test's game joins as client 1, sending a level start right after the id if asked.</summary>
+        private static Peer BareHost(string startLevel = null)
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -242,6 +261,11 @@ namespace SlipSkidGauntlet.Tests
             var peer = new Peer(listener.AcceptTcpClient());
             listener.Stop();
             peer.Send(2, BitConverter.GetBytes(1ul));
+            if (startLevel != null)
+            {
+                peer.Say(Game.SceneManager.StartLevelMessage, Str(startLevel));
+                Thread.Sleep(200);
+            }
             Assert.True(Until(() => TestGame.Net.IsConnectedClient));
             return peer;
         }
@@ -276,8 +300,8 @@ namespace SlipSkidGauntlet.Tests
                         while (true)
                         {
                             var f = Fill(s, BitConverter.ToInt32(Fill(s, 4), 0));
-                            string text = f[0] >= 3 ? Encoding.Unicode.GetString(f, 5, BitConverter.ToInt32(f, 1) * 2) : null;
-                            lock (_got) _got.Add((f[0], text, f[0] >= 3 ? f[(5 + text.Length * 2)..] : f[1..]));
+                            string text = f[0] is 3 or 4 ? Encoding.Unicode.GetString(f, 5, BitConverter.ToInt32(f, 1) * 2) : null;
+                            lock (_got) _got.Add((f[0], text, f[0] is 3 or 4 ? f[(5 + text.Length * 2)..] : f[1..]));
                         }
                     }
                     catch (Exception)

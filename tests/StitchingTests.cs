@@ -1,12 +1,14 @@
 /*
- * Gauntlet stitching: a load through the payload that Game.SceneManager.LoadLevel receives, on
- * small levels the test builds into each scene as it loads (tiles, start and finish lines,
- * spawner, floor kill zone, fog plane and the parts a segment switches off). Covers the load and
- * merge, the three joins, the link portal, the fall monitor, the connecting road's ramp, layer fix
- * and pass-through, the racing timer, and the rules under them: the road's gap and rise search and
- * its fall-back, the skipped segment and the missing base.
+ * Gauntlet stitching: the host's `pair` start in the example, and loads through the payload that
+ * Game.SceneManager.LoadLevel receives, on the example's stock levels or, where a test needs
+ * another shape, on small levels the test builds into each scene in their place (tiles, start and
+ * finish lines, spawner, floor kill zone, fog plane and the parts a segment switches off). Covers
+ * the load and merge, the three joins, the link portal, the fall monitor, the connecting road's
+ * ramp, layer fix and pass-through, the racing timer, and the rules under them: the road's gap and
+ * rise search and its fall-back, the skipped segment and the missing base.
  */
 using System;
+using System.IO;
 using System.Linq;
 using Game;
 using Game.Levels;
@@ -23,6 +25,25 @@ namespace SlipSkidGauntlet.Tests
 {
     public class StitchingTests
     {
+        [Fact]
+        public void HostsPairInTheExampleJoinsMiniToGoldCircuitByRoadAndTheCarSentToTheFinishPassesIntoIt()
+        {
+            TestGame.Start();
+            TestGame.Net.Port = 0;
+            DevCommand("host");
+            DevCommand("pair Mini,Gold Circuit");
+            TestGame.Frames(30);
+
+            Assert.Contains("Connecting road: gap=30 m, rise=0 m", TestGame.Log);
+            Assert.Equal(GameManager.GameState.COUNTDOWN, GameManager.instance.networkVariables.state.Value);
+            Assert.Equal(360UL, GameManager.instance.networkVariables.currentGameRules.Value.racingTimerSec);
+            Assert.DoesNotContain("Fall at", TestGame.Log);
+            DevCommand("tofinish");
+            TestGame.Frames(30);
+            Assert.Contains("Link portal: car passed into the road to 'Gold Circuit'.", TestGame.Log);
+            TestGame.Net.Shutdown();
+        }
+
         [Fact]
         public void LoadStitchesEverySegmentIntoTheBaseDefinitionAndStartsTheCountdown()
         {
@@ -92,7 +113,7 @@ namespace SlipSkidGauntlet.Tests
         {
             TestGame.Start();
             Plugin.LinkStyleConfig.Value = "portal";
-            var d = Load(() => Level(), () => Level(x: 300f));
+            var d = Load(null, null);
             var portal = Portal(d);
             var car = Car();
 
@@ -111,7 +132,7 @@ namespace SlipSkidGauntlet.Tests
         public void FallenCarIsPutBackWhereItWasFirstSeenOrAtTheRoadPortalItPassed()
         {
             TestGame.Start();
-            var d = Load(() => Level(), () => Level(x: 300f));
+            var d = Load(null, null);
             var portal = Portal(d);
             var car = Car();
 
@@ -165,15 +186,14 @@ namespace SlipSkidGauntlet.Tests
             TestGame.Net.Port = 0;
             TestGame.Net.StartHost();
             var vars = GameManager.instance.networkVariables;
-            vars.SetRules(new GameRules { racingTimerSec = 180 });
 
-            Load(() => Level(), () => Level(x: 300f));
+            Load(null, null);
             Assert.Equal(360UL, vars.currentGameRules.Value.racingTimerSec);
-            Load(() => Level(), () => Level(x: 300f));
+            Load(null, null);
             Assert.Equal(360UL, vars.currentGameRules.Value.racingTimerSec);
             Game.SceneManager.GoToLobby();
             Assert.Equal(180UL, vars.currentGameRules.Value.racingTimerSec);
-            Load(() => Level(), () => Level(x: 300f));
+            Load(null, null);
             Game.SceneManager.GoToLevelSelect();
             Assert.Equal(180UL, vars.currentGameRules.Value.racingTimerSec);
             TestGame.Net.Shutdown();
@@ -196,7 +216,7 @@ namespace SlipSkidGauntlet.Tests
         public void SegmentWithoutAFinishIsUnloadedAndTheNextJoinsTheLastGoodFinish()
         {
             TestGame.Start();
-            var d = Load(() => Level(), () => Level(x: 300f, finish: false), () => Level(x: -300f));
+            var d = Load(null, () => Level(x: 300f, finish: false), null);
 
             Assert.Contains("Skipping and unloading 'Gold Circuit'", TestGame.Log);
             Assert.Equal(2, USM.sceneCount);
@@ -218,7 +238,10 @@ namespace SlipSkidGauntlet.Tests
 
         private static readonly Guid SharedTile = Guid.NewGuid();
 
-        /// <summary>Loads the first stock levels as a Gauntlet, filling each scene with its builder.</summary>
+        /// <summary>
+        /// Loads the first stock levels as a Gauntlet: the example's level where the builder is null,
+        /// else the builder's level in its place.
+        /// </summary>
         private static LevelDefinition[] Load(params Func<LevelDefinition>[] levels)
         {
             var names = ExampleGame.StockLevels.Take(levels.Length).ToList();
@@ -226,7 +249,14 @@ namespace SlipSkidGauntlet.Tests
             void Fill(Scene s, LoadSceneMode m)
             {
                 int i = names.FindIndex(n => "Level_" + n.Replace(" ", "") == s.name);
-                if (i >= 0) defs[i] = levels[i]();
+                if (i < 0) return;
+                if (levels[i] == null)
+                {
+                    defs[i] = s.GetRootGameObjects().Single().GetComponent<LevelDefinition>();
+                    return;
+                }
+                foreach (var root in s.GetRootGameObjects()) UnityEngine.Object.DestroyImmediate(root);
+                defs[i] = levels[i]();
             }
             USM.sceneLoaded += Fill;
             try
@@ -301,6 +331,12 @@ namespace SlipSkidGauntlet.Tests
             root.transform.position = new Vector3(x, 0f, 0f);
             root.transform.rotation = Quaternion.Euler(0f, yaw, 0f);
             return def;
+        }
+
+        private static void DevCommand(string line)
+        {
+            File.AppendAllText(Path.Combine(TestGame.Folder, "BepInEx", "plugins", PluginInfo.PLUGIN_NAME, "devcmd.txt"), line + "\n");
+            TestGame.Frames(31);
         }
 
         private static GauntletLinkPortal Portal(LevelDefinition[] d) => d[0].transform.Find("Finish").GetComponent<GauntletLinkPortal>();

@@ -1,8 +1,8 @@
 /*
  * Stand-in for the racing game's menus (namespaces Menus, Menus.UI and UI.UnlockableContentGrid):
  * the main menu's host button, the in-game menu's screen transition, the level select screen with
- * one card per stock level plus Random, the lobby rows and the car customisation selector, and two
- * tiny UI pieces (a text label and a tinted image). Nothing is drawn.
+ * one card per stock level plus Random, the lobby rows and the car customisation selector (open in
+ * the lobby), and two tiny UI pieces (a text label and a tinted image). Nothing is drawn.
  */
 using System;
 using System.Collections.Generic;
@@ -151,9 +151,12 @@ namespace Menus.UI
     /// <summary>A player's row in the lobby, with a preview of the car.</summary>
     public class PlayerInLobby : MonoBehaviour
     {
-#pragma warning disable CS0169 // read and written through reflection
+#pragma warning disable CS0414 // read through reflection
         private Player.PlayerData _player;
-#pragma warning restore CS0169
+#pragma warning restore CS0414
+
+        /// <summary>Puts the player in this row.</summary>
+        public void SetPlayer(Player.PlayerData player) => _player = player;
 
         /// <summary>Renderer of the preview car.</summary>
         public Renderer carRenderer;
@@ -166,10 +169,17 @@ namespace Menus.UI
 
 namespace UI.UnlockableContentGrid
 {
-    /// <summary>Lets a player pick car customisations.</summary>
+    /// <summary>Lets a player pick car customisations; open while the game is in the lobby.</summary>
     public class UnlockablePlayerCustomizationSelector : MonoBehaviour
     {
         /// <summary>Root of the selector's UI; active while it is open.</summary>
         public GameObject rootContainer;
+
+        private void Update()
+        {
+            if (rootContainer != null)
+                rootContainer.SetActive(Game.GameManager.instance != null &&
+                                        Game.GameManager.instance.networkVariables.state.Value == Game.GameManager.GameState.LOBBY);
+        }
     }
 }

@@ -1,7 +1,8 @@
 /*
- * Stand-in for the racing game's players (namespace Player): the per-player data, its networking
- * component and the sphere-based car controller, whose Teleport moves the car and its physics
- * sphere and sets their velocities.
+ * Stand-in for the racing game's players (namespace Player): the per-player data, whose primary
+ * colour is painted from a small palette into the car's paint, its networking component and the
+ * sphere-based car controller. An owned car rolls on at its sphere's velocity (no grip, no
+ * gravity), and Teleport moves the car and its physics sphere and sets their velocities.
  */
 using Unity.Netcode;
 using UnityEngine;
@@ -35,8 +36,28 @@ namespace Player
         /// <summary>The name as typed.</summary>
         public string DisplayNameRaw { get; set; }
 
-        /// <summary>Sets the car's primary colour.</summary>
-        public void SetPrimaryColor(int colorIndex) => primaryColor = colorIndex;
+        /// <summary>The colours a primary colour index picks, repeating past the end.</summary>
+        private static readonly Color32[] Palette =
+        {
+            new Color32(220, 40, 40, 255), new Color32(40, 90, 220, 255), new Color32(250, 200, 30, 255), new Color32(40, 180, 70, 255),
+            new Color32(240, 120, 30, 255), new Color32(150, 60, 200, 255), new Color32(240, 240, 240, 255), new Color32(30, 30, 30, 255),
+        };
+
+        /// <summary>Sets the car's primary colour and paints it into _PlayerPrimaryColor of the car's materials.</summary>
+        public void SetPrimaryColor(int colorIndex)
+        {
+            primaryColor = colorIndex;
+            var car = playerNetworking != null && playerNetworking.carController != null ? playerNetworking.carController.car : null;
+            if (car == null) return;
+            foreach (var renderer in car.GetComponentsInChildren<Renderer>(true))
+            {
+                foreach (var material in renderer.sharedMaterials)
+                {
+                    if (material != null && material.HasProperty("_PlayerPrimaryColor"))
+                        material.SetColor("_PlayerPrimaryColor", Palette[Mathf.Abs(colorIndex) % Palette.Length]);
+                }
+            }
+        }
     }
 
     /// <summary>A player's networked car.</summary>
@@ -53,6 +74,16 @@ namespace Player
         public Rigidbody sphereRigidbody;
         /// <summary>The car's visible body.</summary>
         public Transform car;
+
+        /// <summary>Rolls an owned car, sphere and body, on at the sphere's velocity.</summary>
+        private void Update()
+        {
+            var owner = GetComponent<PlayerNetworking>();
+            if (sphereRigidbody == null || owner == null || !owner.IsOwner) return;
+            var step = sphereRigidbody.velocity * Time.deltaTime;
+            sphereRigidbody.position += step;
+            if (car != null) car.position += step;
+        }
 
         /// <summary>Moves the car and its sphere to position and sets their motion.</summary>
         public void Teleport(Vector3 position, Quaternion rotation, Vector3 forward, Vector3 velocity, Vector3 angularVelocity)

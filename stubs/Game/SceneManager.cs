@@ -2,7 +2,8 @@
  * Stand-in for the racing game's scene manager (Game.SceneManager, not Unity's) and its
  * networking helper. StartLevel sends the level's name through StartLevelClientRpc, which the
  * host also sends to every connected client as the named message "Game.StartLevelClientRpc";
- * each peer then runs LoadLevel, which loads the level's scene with Unity's SceneManager.
+ * each peer then runs LoadLevel, which loads the level's scene with Unity's SceneManager. The
+ * message's handler is registered as each networking session starts, before anything can arrive.
  */
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -23,19 +24,14 @@ namespace Game
         /// <summary>The live manager, set in Awake.</summary>
         public static SceneManager instance;
 
-        /// <summary>The messaging manager the handler is registered on.</summary>
-        private CustomMessagingManager _handlerOn;
-
+        /// <summary>Sets the instance and registers the RPC's message handler as each networking session starts.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void Awake() => instance = this;
-
-        /// <summary>Registers the RPC's message handler once per networking session.</summary>
-        private void Update()
+        private void Awake()
         {
-            var messaging = NetworkManager.Singleton?.CustomMessagingManager;
-            if (messaging == null || messaging == _handlerOn) return;
-            _handlerOn = messaging;
-            messaging.RegisterNamedMessageHandler(StartLevelMessage, (sender, reader) =>
+            instance = this;
+            var nm = NetworkManager.Singleton;
+            if (nm == null) return;
+            nm.OnClientStarted += () => nm.CustomMessagingManager.RegisterNamedMessageHandler(StartLevelMessage, (sender, reader) =>
             {
                 reader.ReadValueSafe(out string levelName);
                 LoadLevel(levelName);

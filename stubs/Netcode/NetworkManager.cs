@@ -12,11 +12,15 @@
  *   3 Named     either way, string name then the payload bytes to the end; a client can only send
  *               to the host, and the sender's id is implied by the connection (host = 0).
  *   4 Disconnect host -> client, string reason; the host then closes the connection.
+ *   5 PeerJoined host -> client, ulong: another client (or the host) is connected; a newcomer is
+ *               told of each one already there, and the others of the newcomer.
+ *   6 PeerLeft  host -> client, ulong: another client has left.
  */
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -31,7 +35,7 @@ namespace Unity.Netcode
         /// <summary>Id of the server (the host's own client).</summary>
         public const ulong ServerClientId = 0;
 
-        private const byte Closed = 0, Hello = 1, Assigned = 2, Named = 3, Disconnect = 4;
+        private const byte Closed = 0, Hello = 1, Assigned = 2, Named = 3, Disconnect = 4, PeerJoined = 5, PeerLeft = 6;
         private static readonly DateTime Epoch = new DateTime(2024, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
         /// <summary>Address StartClient connects to.</summary>
@@ -97,6 +101,9 @@ namespace Unity.Netcode
 
         /// <summary>Raised with a client's id when it leaves (on a client: its own id when the host is lost).</summary>
         public event Action<ulong> OnClientDisconnectCallback;
+
+        /// <summary>Raised on a client when another client (or the host) joins or leaves the session.</summary>
+        public event Action<NetworkManager, ConnectionEventData> OnConnectionEvent;
 
         /// <summary>Raised on shutdown of the server side; the argument tells whether it was a host.</summary>
         public event Action<bool> OnServerStopped;
@@ -253,6 +260,11 @@ namespace Unity.Netcode
                 from.ClientId = _nextId++;
                 Add(from);
                 Send(from, Assigned, BitConverter.GetBytes(from.ClientId));
+                foreach (var other in _clientIds.Where(id => id != from.ClientId))
+                {
+                    Send(from, PeerJoined, BitConverter.GetBytes(other));
+                }
+                Tell(PeerJoined, from.ClientId);
                 OnClientConnectedCallback?.Invoke(from.ClientId);
             }
             else if (IsServer && kind == Closed)
@@ -273,6 +285,14 @@ namespace Unity.Netcode
                 IsConnectedClient = true;
                 Add(new NetworkClient { ClientId = LocalClientId });
                 OnClientConnectedCallback?.Invoke(LocalClientId);
+            }
+            else if (!IsServer && (kind == PeerJoined || kind == PeerLeft))
+            {
+                OnConnectionEvent?.Invoke(this, new ConnectionEventData
+                {
+                    EventType = kind == PeerJoined ? ConnectionEvent.PeerConnected : ConnectionEvent.PeerDisconnected,
+                    ClientId = BitConverter.ToUInt64(body, 0),
+                });
             }
             else if (!IsServer && kind == Disconnect)
             {
@@ -354,6 +374,16 @@ namespace Unity.Netcode
             OnClientDisconnectCallback?.Invoke(clientId);
             _clients.Remove(clientId);
             _clientIds.Remove(clientId);
+            Tell(PeerLeft, clientId);
+        }
+
+        /// <summary>Tells every remote client but the one named that it joined or left.</summary>
+        private void Tell(byte kind, ulong clientId)
+        {
+            foreach (var client in _clients.Values.Where(c => c.Tcp != null && c.ClientId != clientId))
+            {
+                Send(client, kind, BitConverter.GetBytes(clientId));
+            }
         }
 
         /// <summary>Registers a connection of the given session and starts its reader thread.</summary>
@@ -441,6 +471,24 @@ namespace Unity.Netcode
 
         /// <summary>Server side: true from the peer's hello until it is dropped.</summary>
         internal bool Joined;
+    }
+
+    /// <summary>What a connection event reports.</summary>
+    public enum ConnectionEvent
+    {
+        /// <summary>Another client joined.</summary>
+        PeerConnected,
+        /// <summary>Another client left.</summary>
+        PeerDisconnected,
+    }
+
+    /// <summary>A connection event and the client it is about.</summary>
+    public struct ConnectionEventData
+    {
+        /// <summary>What happened.</summary>
+        public ConnectionEvent EventType;
+        /// <summary>The client that joined or left.</summary>
+        public ulong ClientId;
     }
 
     /// <summary>A point on the network clock.</summary>

@@ -1,6 +1,6 @@
 /*
  * Stand-in for the Unity engine's rendering objects: Mesh (vertex data and bounds), Material (keeps
- * the properties and keywords set on it), Shader, Texture2D (a CPU pixel array; PNG loading via
+ * the properties and keywords set on it), Shader (with the property names it declares), Texture2D (a CPU pixel array; PNG loading via
  * ImageConversion decodes 8-bit RGB/RGBA), Renderer/MeshRenderer/SkinnedMeshRenderer/MeshFilter
  * (world bounds from the mesh and transform), Camera, and the render pipeline's per-camera
  * callback. Nothing is drawn.
@@ -78,17 +78,37 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>A shader, known by name.</summary>
+    /// <summary>A shader, known by name, and the properties it declares.</summary>
     public sealed class Shader : Object
     {
         private static readonly Dictionary<string, Shader> Known = new Dictionary<string, Shader>();
+
+        /// <summary>
+        /// The properties of the game build's shaders, as far as the plug-in and the game read or
+        /// set them: the render pipeline's lit shader and the game's car paint.
+        /// </summary>
+        private static readonly Dictionary<string, string[]> Declared = new Dictionary<string, string[]>
+        {
+            ["Universal Render Pipeline/Lit"] = new[]
+            {
+                "_BaseMap", "_BaseColor", "_MainTex", "_Color", "_BumpMap", "_MetallicGlossMap", "_OcclusionMap", "_Metallic", "_Smoothness",
+            },
+            ["Game/Car"] = new[] { "_PlayerPrimaryColor" },
+        };
+
+        /// <summary>The property names the shader declares (none for an unknown shader).</summary>
+        internal HashSet<string> properties;
 
         /// <summary>The shader with the given name (made on first request).</summary>
         public static Shader Find(string name)
         {
             if (!Known.TryGetValue(name, out var s) || s == null)
             {
-                Known[name] = s = new Shader { name = name };
+                Known[name] = s = new Shader
+                {
+                    name = name,
+                    properties = new HashSet<string>(Declared.TryGetValue(name, out var declared) ? declared : new string[0]),
+                };
             }
 
             return s;
@@ -130,8 +150,8 @@ namespace UnityEngine
             set => SetTexture("_MainTex", value);
         }
 
-        /// <summary>True for a property set on this material or copied from its source.</summary>
-        public bool HasProperty(string name) => _props.ContainsKey(name);
+        /// <summary>True for a property the material's shader declares.</summary>
+        public bool HasProperty(string name) => shader != null && shader.properties.Contains(name);
         /// <summary>A colour property (clear when unset).</summary>
         public Color GetColor(string name) => _props.TryGetValue(name, out var v) && v is Color c ? c : default;
         /// <summary>Sets a colour property.</summary>
