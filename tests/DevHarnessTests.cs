@@ -173,11 +173,7 @@ namespace SlipSkidGauntlet.Tests
         private static void Command(string lines) => File.AppendAllText(CommandFile, lines + "\n");
 
         /// <summary>Types one line and runs the frame that reads it.</summary>
-        private static void Run(string line)
-        {
-            Command(line);
-            TestGame.Frames(31);
-        }
+        private static void Run(string line) => TestGame.DevCommand(line);
 
         private static Vector3 Warp(SphereCarController car, float metres) =>
             car.sphereRigidbody.position += new Vector3(0f, 0f, metres);

@@ -8,7 +8,6 @@
  * rise search and its fall-back, the skipped segment and the missing base.
  */
 using System;
-using System.IO;
 using System.Linq;
 using Game;
 using Game.Levels;
@@ -30,15 +29,15 @@ namespace SlipSkidGauntlet.Tests
         {
             TestGame.Start();
             TestGame.Net.Port = 0;
-            DevCommand("host");
-            DevCommand("pair Mini,Gold Circuit");
+            TestGame.DevCommand("host");
+            TestGame.DevCommand("pair Mini,Gold Circuit");
             TestGame.Frames(30);
 
             Assert.Contains("Connecting road: gap=30 m, rise=0 m", TestGame.Log);
             Assert.Equal(GameManager.GameState.COUNTDOWN, GameManager.instance.networkVariables.state.Value);
             Assert.Equal(360UL, GameManager.instance.networkVariables.currentGameRules.Value.racingTimerSec);
             Assert.DoesNotContain("Fall at", TestGame.Log);
-            DevCommand("tofinish");
+            TestGame.DevCommand("tofinish");
             TestGame.Frames(30);
             Assert.Contains("Link portal: car passed into the road to 'Gold Circuit'.", TestGame.Log);
             TestGame.Net.Shutdown();
@@ -331,12 +330,6 @@ namespace SlipSkidGauntlet.Tests
             root.transform.position = new Vector3(x, 0f, 0f);
             root.transform.rotation = Quaternion.Euler(0f, yaw, 0f);
             return def;
-        }
-
-        private static void DevCommand(string line)
-        {
-            File.AppendAllText(Path.Combine(TestGame.Folder, "BepInEx", "plugins", PluginInfo.PLUGIN_NAME, "devcmd.txt"), line + "\n");
-            TestGame.Frames(31);
         }
 
         private static GauntletLinkPortal Portal(LevelDefinition[] d) => d[0].transform.Find("Finish").GetComponent<GauntletLinkPortal>();

@@ -43,6 +43,13 @@ namespace SlipSkidGauntlet.Tests
             return plugin;
         }
 
+        /// <summary>Appends a line to the dev command file and runs the 31 frames in which it is read.</summary>
+        public static void DevCommand(string line)
+        {
+            File.AppendAllText(Path.Combine(Folder, "BepInEx", "plugins", PluginInfo.PLUGIN_NAME, "devcmd.txt"), line + "\n");
+            Frames(31);
+        }
+
         /// <summary>Runs n engine frames of dt seconds.</summary>
         public static void Frames(int n, float dt = 1f / 60f)
         {
