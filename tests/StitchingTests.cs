@@ -200,6 +200,7 @@ namespace SlipSkidGauntlet.Tests
 
         [Theory]
         [InlineData(100f, 1f, "gap=120 m, rise=0 m")]
+        [InlineData(100f, 0.5f, "gap=120 m, rise=0 m")]
         [InlineData(1000f, 1f, "gap=90 m, rise=-8 m")]
         [InlineData(1000f, 100f, "no clear spot within 420 m, using the warp instead")]
         public void RoadTriesWiderGapsThenRisesThenFallsBackToThePortal(float block, float thick, string expected)

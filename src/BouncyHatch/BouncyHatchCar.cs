@@ -451,8 +451,10 @@ public sealed class BouncyHatchCar : MonoBehaviour
 
     void OnDestroy()
     {
-        // Restores the host's look if the component is destroyed while still active.
+        // Restores the host's look if the component is destroyed while still active, and frees
+        // the body material that Build made.
         foreach (var r in _hidden)
             if (r != null) r.enabled = true;
+        if (_mat != null) Destroy(_mat);
     }
 }

@@ -31,12 +31,12 @@ namespace SlipSkidGauntlet.BouncyHatch
     public sealed class CarRadio : MonoBehaviour
     {
         /// <summary>
-        /// Resets the play-head and queues the start position, which the audio thread applies at
-        /// its next block.
+        /// Queues a play-head reset before the swap, then the start position; the audio thread
+        /// applies them at its next block, so a block of the old song can't undo the reset.
         /// </summary>
         internal void SetSong(DecodedSong song, double startSeconds)
         {
-            _readPos = 0;
+            Interlocked.Exchange(ref _seekTo, 0);
             _song = song;
             Seek(startSeconds);
         }

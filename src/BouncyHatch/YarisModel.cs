@@ -34,8 +34,8 @@ namespace SlipSkidGauntlet.BouncyHatch
         public static bool Load()
         {
             // Meshes and texture are shared; they are built only on the first successful call.
-            if (_body != null) return true;
             if (_failed) return false;
+            if (_body != null) return true;
             try
             {
                 _body = Parse(ReadText("yaris_body.obj"), "YarisBody");

@@ -387,6 +387,8 @@ namespace SlipSkidGauntlet.Patches
                 if (levels == null || levels.Length == 0) return true;
 
                 int targetId = currentSelectedId;
+                // A card after the inserted Pandamonium card sits one slot past its level's index.
+                if (PandamoniumIndex >= 0 && targetId > PandamoniumIndex) targetId--;
                 Level pick = null;
 
                 // When the Random field is missing, randomIdx is -1, so this branch only applies
@@ -412,7 +414,7 @@ namespace SlipSkidGauntlet.Patches
                 }
                 else if (targetId >= 0 && targetId < levels.Length)
                 {
-                    // The card index is used directly as an index into LevelManager.levels.
+                    // The card index, less the Pandamonium slot, is an index into LevelManager.levels.
                     pick = levels[targetId];
                 }
                 else

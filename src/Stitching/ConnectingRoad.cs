@@ -10,6 +10,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using Game;
 using Game.Levels;
 using Unity.Netcode;
@@ -74,9 +75,10 @@ namespace SlipSkidGauntlet.Stitching
                     foreach (var x in t.GetComponentsInChildren<Renderer>(true))
                     {
                         var b = x.bounds;
-                        b = new Bounds(b.center, b.size - Vector3.one); // shave the border so flush neighbours don't overlap
+                        b = new Bounds(b.center, b.size - new Vector3(1f, Mathf.Min(b.size.y, 1f), 1f)); // shave the border so flush neighbours don't overlap
                         // Subtracting one from the size trims half a metre off each face, so a
-                        // renderer under 1 m wide in x or z drops out.
+                        // renderer under 1 m wide in x or z drops out; one under 1 m high is
+                        // flattened to its middle instead of turned inside out.
                         if (b.size.x > 0f && b.size.z > 0f) o.Add(b);
                     }
             return o;
@@ -116,7 +118,7 @@ namespace SlipSkidGauntlet.Stitching
             Transform spawn = null;
             foreach (var r in segScene.GetRootGameObjects())
             {
-                var sp = r.GetComponentInChildren<RandomPositionPlayerSpawner>(true);
+                var sp = r.GetComponentsInChildren<RandomPositionPlayerSpawner>(true).FirstOrDefault(x => x.SpawnCount > 0);
                 if (sp != null && sp.SpawnCount > 0) { spawn = sp.GetSpawnPointTimeTrial(); break; }
             }
 

@@ -466,7 +466,7 @@ namespace SlipSkidGauntlet.Stitching
                     // raised 0.5 units to keep the player off the ground.
                     foreach (GameObject root in segScene.GetRootGameObjects())
                     {
-                        var spawner = root.GetComponentInChildren<RandomPositionPlayerSpawner>(true);
+                        var spawner = root.GetComponentsInChildren<RandomPositionPlayerSpawner>(true).FirstOrDefault(s => s.SpawnCount > 0);
                         if (spawner != null && spawner.SpawnCount > 0)
                         {
                             segSpawnTf = spawner.GetSpawnPointTimeTrial();

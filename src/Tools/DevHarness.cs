@@ -53,11 +53,15 @@ public sealed class DevHarness : MonoBehaviour
             // A blank or whitespace-only file is left alone, so an idle file is not rewritten on
             // every poll.
             if (lines.Length == 0 || lines.All(string.IsNullOrWhiteSpace)) return;
-            // The file is emptied before any command runs, so a command that throws is not run
-            // again on the next poll.
-            System.IO.File.WriteAllText(_path, "");
+            // The file is taken away by a rename and an empty one put in its place before any
+            // command runs, so a command that throws is not run again on the next poll, and a
+            // line appended meanwhile waits in the new file instead of being emptied away unread.
+            System.IO.File.Move(_path, _path + ".taken", true);
+            System.IO.File.AppendAllText(_path, "");
+            lines = System.IO.File.ReadAllLines(_path + ".taken");
+            System.IO.File.Delete(_path + ".taken");
         }
-        catch { return; }
+        catch (System.Exception ex) { Log($"command file unreadable: {ex.Message}"); return; }
 
         foreach (var raw in lines)
         {
