@@ -119,7 +119,7 @@ namespace SlipSkidGauntlet.Stitching
             foreach (var r in segScene.GetRootGameObjects())
             {
                 var sp = r.GetComponentsInChildren<RandomPositionPlayerSpawner>(true).FirstOrDefault(x => x.SpawnCount > 0);
-                if (sp != null && sp.SpawnCount > 0) { spawn = sp.GetSpawnPointTimeTrial(); break; }
+                if (sp != null) { spawn = sp.GetSpawnPointTimeTrial(); break; }
             }
 
             // Leaves holder[0] null, so the caller takes the warp path.

@@ -467,7 +467,7 @@ namespace SlipSkidGauntlet.Stitching
                     foreach (GameObject root in segScene.GetRootGameObjects())
                     {
                         var spawner = root.GetComponentsInChildren<RandomPositionPlayerSpawner>(true).FirstOrDefault(s => s.SpawnCount > 0);
-                        if (spawner != null && spawner.SpawnCount > 0)
+                        if (spawner != null)
                         {
                             segSpawnTf = spawner.GetSpawnPointTimeTrial();
                             break;

@@ -56,10 +56,11 @@ public sealed class DevHarness : MonoBehaviour
             // The file is taken away by a rename and an empty one put in its place before any
             // command runs, so a command that throws is not run again on the next poll, and a
             // line appended meanwhile waits in the new file instead of being emptied away unread.
-            System.IO.File.Move(_path, _path + ".taken", true);
+            var taken = _path + ".taken";
+            System.IO.File.Move(_path, taken, true);
             System.IO.File.AppendAllText(_path, "");
-            lines = System.IO.File.ReadAllLines(_path + ".taken");
-            System.IO.File.Delete(_path + ".taken");
+            lines = System.IO.File.ReadAllLines(taken);
+            System.IO.File.Delete(taken);
         }
         catch (System.Exception ex) { Log($"command file unreadable: {ex.Message}"); return; }
 
