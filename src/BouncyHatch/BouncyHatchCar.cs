@@ -242,7 +242,7 @@ public sealed class BouncyHatchCar : MonoBehaviour
                 float spd = Vector3.Dot(pos - _lastPos, fwd) / t;             // m/s along travel
                 // Angle = distance / wheel radius (0.309 body units); 10 m/s over 0.02 s at s=1
                 // adds ≈37°. A frame above 80 m/s leaves the spin unchanged.
-                if (Mathf.Abs(spd) < 80f) _spin = Mathf.Repeat(_spin + spd * t / (0.309f * s) * Rad2Deg, 360f);
+                if (Mathf.Abs(spd) < 80f) _spin = Mathf.Repeat(_spin + spd * t / (YarisModel.WheelRadius * s) * Rad2Deg, 360f);
 
                 // Projecting onto the up plane keeps pitch and roll changes from counting as yaw.
                 Vector3 a = Vector3.ProjectOnPlane(_lastFwd, up), b = Vector3.ProjectOnPlane(fwd, up);
@@ -250,7 +250,7 @@ public sealed class BouncyHatchCar : MonoBehaviour
                 // Steer where the nose is going: the angle that yaw rate needs over the
                 // wheelbase, clamped, and eased so it never flicks between frames.
                 float target = Mathf.Abs(spd) > 1f
-                    ? Mathf.Clamp(Mathf.Atan(rate * 2.361f * s / Mathf.Abs(spd)) * Rad2Deg * Mathf.Sign(spd), -32f, 32f)
+                    ? Mathf.Clamp(Mathf.Atan(rate * YarisModel.Wheelbase * s / Mathf.Abs(spd)) * Rad2Deg * Mathf.Sign(spd), -32f, 32f)
                     : 0f;
                 // Frame-rate-independent easing with a 0.1 s time constant; a 16 ms frame moves
                 // about 15% of the way.
@@ -316,7 +316,7 @@ public sealed class BouncyHatchCar : MonoBehaviour
             // scale, gives its radius in model units.
             float r = Mathf.Max(new[] { wFL.bounds.extents.y, wFL.bounds.extents.x, wFL.bounds.extents.z }) / s;
             // Example: L=2.8 gives a scale of ≈1.19.
-            _scale = L / 2.361f;
+            _scale = L / YarisModel.Wheelbase;
             // Rest the body one wheel radius below the wheel centres, on the ground.
             var mid = (front + rear) * 0.5f;
             float off = Vector3.Dot(mid, up);
@@ -413,16 +413,15 @@ public sealed class BouncyHatchCar : MonoBehaviour
 
         // Four wheel objects so they can roll and steer independently; the body carries no
         // wheels, and the host's own wheel renderers are hidden.
-        const float halfTrack = 0.7f;
-        // In body units: the doubled halfBase equals the 2.361 wheelbase used in fitting, and
-        // 0.312 sits at about the 0.309 wheel radius.
-        const float halfBase = 1.1805f;
+        // In body units: the doubled halfBase equals the wheelbase used in fitting, and the wheel
+        // centre height sits at about the wheel radius.
+        const float halfBase = YarisModel.Wheelbase / 2f;
         var pivots = new[]
         {
-            new Vector3(-halfTrack, 0.312f, halfBase),
-            new Vector3( halfTrack, 0.312f, halfBase),
-            new Vector3(-halfTrack, 0.312f, -halfBase),
-            new Vector3( halfTrack, 0.312f, -halfBase),
+            new Vector3(-YarisModel.TrackHalf, YarisModel.WheelY, halfBase),
+            new Vector3( YarisModel.TrackHalf, YarisModel.WheelY, halfBase),
+            new Vector3(-YarisModel.TrackHalf, YarisModel.WheelY, -halfBase),
+            new Vector3( YarisModel.TrackHalf, YarisModel.WheelY, -halfBase),
         };
         // Same order as _wheels, which LateUpdate relies on for steering.
         var names = new[] { "FL", "FR", "BL", "BR" };

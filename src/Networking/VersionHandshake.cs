@@ -296,8 +296,8 @@ namespace SlipSkidGauntlet.Networking
                 if (nm == null || !nm.IsClient || !nm.IsListening || _clientAckReceived)
                     yield break;
 
-                // Target id 0 is Netcode's server client id, so the hello goes to the host.
-                SendVersionMessage(nm, HelloChannel, 0, PluginInfo.PLUGIN_VERSION);
+                // The server client id is the host's, so the hello goes to the host.
+                SendVersionMessage(nm, HelloChannel, NetworkManager.ServerClientId, PluginInfo.PLUGIN_VERSION);
                 yield return new WaitForSeconds(0.5f);
             }
         }
@@ -411,7 +411,7 @@ namespace SlipSkidGauntlet.Networking
 
             // For example, a hello sent at 12.3 seconds allows the next one at 13.3.
             _nextHello = Time.unscaledTime + 1f;
-            SendVersionMessage(nm, HelloChannel, 0, PluginInfo.PLUGIN_VERSION);
+            SendVersionMessage(nm, HelloChannel, NetworkManager.ServerClientId, PluginInfo.PLUGIN_VERSION);
         }
 
         private void OnGUI()
