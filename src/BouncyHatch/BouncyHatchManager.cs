@@ -610,18 +610,18 @@ public sealed class BouncyHatchManager : MonoBehaviour
         // Reseek only when the playhead has drifted noticeably from the shared
         // clock (taking the loop wrap into account).
         double wantPos = SongTime();
-        double put = _radio.ReadPosSeconds;
+        double playPos = _radio.ReadPosSeconds;
         double len = _song.Length;
-        double sync = Math.Abs(wantPos - put);
+        double drift = Math.Abs(wantPos - playPos);
         // Accounts for the loop wrap. With a 200 s song, a wanted position of 199.9 and a radio at
         // 0.1 differ by 199.8, more than half the length. That becomes 0.2, so no seek happens.
-        if (sync > len * 0.5)
+        if (drift > len * 0.5)
         {
-            sync = len - sync;
+            drift = len - drift;
         }
 
         // Drift up to a quarter second is tolerated, so small jitter never causes audible skips.
-        if (sync > 0.25)
+        if (drift > 0.25)
         {
             _radio.Seek(wantPos);
         }

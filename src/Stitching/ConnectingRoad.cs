@@ -27,7 +27,7 @@ namespace SlipSkidGauntlet.Stitching
     /// </summary>
     internal static class ConnectingRoad
     {
-        /// <summary>What got built, for LevelStitcher to report.</summary>
+        /// <summary>What got built, for GauntletStitcher to report.</summary>
         internal sealed class Result
         {
             /// <summary>
@@ -142,10 +142,10 @@ namespace SlipSkidGauntlet.Stitching
                                $"{Flat(F.forward)}, road behind={behind} ahead={ahead} -> travel={fwd}");
 
             // The road's height just before the finish line, or the line's own height if there's none.
-            var ahead0 = roadY(F.position - fwd * 2f);
+            var beforeFinishY = roadY(F.position - fwd * 2f);
             // Sampled 2 m back toward map 1's road, so the deck starts level with the road the car
             // arrives on.
-            var h0 = ahead0 ?? F.position.y;
+            var h0 = beforeFinishY ?? F.position.y;
 
             // Signed turn from the spawn's facing to the travel direction. Rotating about the
             // start line keeps the line in place while the spawn swings round it to face fwd.
@@ -464,16 +464,16 @@ namespace SlipSkidGauntlet.Stitching
                 Vector3 bc = (r.RampBase + r.RampLip) * 0.5f - rampUp * 0.5f;
                 // Two identical slabs: the visible one on the sampled layer and a hidden copy on
                 // RoadCombined.
-                foreach (bool trig in new[] { false, true })
+                foreach (bool collision in new[] { false, true })
                 {
                     var g = GameObject.CreatePrimitive(PrimitiveType.Cube);
-                    g.name = trig ? "RampCollision" : "Ramp";
+                    g.name = collision ? "RampCollision" : "Ramp";
                     g.transform.SetParent(root.transform, false);
                     g.transform.SetPositionAndRotation(bc, inc);
                     g.transform.localScale = new Vector3(r.Width, 1f, rise.magnitude + 0.5f);
-                    g.layer = trig ? LayerMask.NameToLayer("RoadCombined") : layer;
+                    g.layer = collision ? LayerMask.NameToLayer("RoadCombined") : layer;
                     var mr = g.GetComponent<MeshRenderer>();
-                    if (trig) mr.enabled = false;
+                    if (collision) mr.enabled = false;
                     else
                     {
                         if (mat != null) mr.sharedMaterial = mat;

@@ -31,14 +31,14 @@ namespace SlipSkidGauntlet.Stitching
 
         private void LateUpdate()
         {
-            var scene = Game.PlayerManager.instance;
-            if (scene == null || scene.players == null)
+            var pm = Game.PlayerManager.instance;
+            if (pm == null || pm.players == null)
             {
                 _last.Clear();
                 return;
             }
 
-            foreach (var player in scene.players)
+            foreach (var player in pm.players)
             {
                 var net = player != null ? player.playerNetworking : null;
                 var car = net != null ? net.carController : null;
