@@ -92,8 +92,8 @@ namespace SlipSkidGauntlet.Patches
 
         /// <summary>A copy of the pending map pair, safe to iterate after a
         /// new launch has cleared the original list.</summary>
-        public static System.Collections.Generic.List<Level> SelectedPairCopy =>
-            new System.Collections.Generic.List<Level>(_selectedPair);
+        public static List<Level> SelectedPairCopy =>
+            new List<Level>(_selectedPair);
 
         /// <summary>
         /// Name of the Map 1 pick while we're still waiting for Map 2, or
@@ -130,7 +130,7 @@ namespace SlipSkidGauntlet.Patches
             // Initialize the per-surface tile-count list so code that
             // iterates this field doesn't hit a null list on the synthetic
             // asset.
-            lvl.surfaceTileCount = new System.Collections.Generic.List<Level.SurfaceCount>();
+            lvl.surfaceTileCount = new List<Level.SurfaceCount>();
 
             var mgr = LevelManager.instance;
             if (mgr != null)
@@ -165,18 +165,18 @@ namespace SlipSkidGauntlet.Patches
 
             if (!Plugin.EnabledConfig.Value) return;
 
-            var brains = LevelElementsField?.GetValue(__instance) as System.Collections.Generic.List<LevelSelectElement>;
+            var elements = LevelElementsField?.GetValue(__instance) as List<LevelSelectElement>;
             // Without the element list no card is added and PandamoniumIndex stays -1, which makes
             // the navigation and selected-level patches pass straight through.
-            if (brains == null) return;
+            if (elements == null) return;
 
             // Pandamonium sits right after the Random card, or at the end
             // of the list when there is no Random card.
-            int randomIdx = RandomLevelIndexField != null ? (int)RandomLevelIndexField.GetValue(__instance) : brains.Count - 1;
+            int randomIdx = RandomLevelIndexField != null ? (int)RandomLevelIndexField.GetValue(__instance) : elements.Count - 1;
             // For example, Random at index 3 gives insertAt 4 and pushes every later card down one
             // slot. A stored index of -1 appends at the end. When the field itself is missing,
             // randomIdx is Count - 1, which also gives Count.
-            int insertAt = (randomIdx >= 0) ? randomIdx + 1 : brains.Count;
+            int insertAt = (randomIdx >= 0) ? randomIdx + 1 : elements.Count;
 
             var level = GetOrCreatePandamoniumLevel();
 
@@ -185,21 +185,21 @@ namespace SlipSkidGauntlet.Patches
             var newGo = Object.Instantiate(__instance.levelSelectElementPrefab.gameObject, __instance.levelElementContainer);
             if (newGo == null) return;
 
-            var brain = newGo.GetComponent<LevelSelectElement>();
+            var element = newGo.GetComponent<LevelSelectElement>();
             // A clone without a LevelSelectElement is destroyed so no inert card stays in the
             // container, and the index remains -1.
-            if (brain == null)
+            if (element == null)
             {
                 Object.Destroy(newGo);
                 return;
             }
 
             // Don't auto-select.
-            brain.Init(level, __instance, null, false);
+            element.Init(level, __instance, null, false);
             // The sibling index keeps the visual order in the container matching the element list
             // that navigation indexes into.
             newGo.transform.SetSiblingIndex(insertAt);
-            brains.Insert(insertAt, brain);
+            elements.Insert(insertAt, element);
             PandamoniumIndex = insertAt;
 
             Plugin.Log.LogInfo($"[{PluginInfo.PLUGIN_NAME}] Added '{PandamoniumName}' under Random in LevelSelect at index {PandamoniumIndex}.");
@@ -214,8 +214,8 @@ namespace SlipSkidGauntlet.Patches
             // be reached like any other.
             if (PandamoniumIndex < 0) return true;
 
-            var brains = LevelElementsField?.GetValue(__instance) as System.Collections.Generic.List<LevelSelectElement>;
-            if (brains == null || brains.Count == 0) return true;
+            var elements = LevelElementsField?.GetValue(__instance) as List<LevelSelectElement>;
+            if (elements == null || elements.Count == 0) return true;
 
             var player = FindCallerPlayer(ctx);
             // Returning false skips the stock handler. Input from a device that belongs to no
@@ -234,7 +234,7 @@ namespace SlipSkidGauntlet.Patches
             // down going forwards and up going backwards, wrapping at
             // both ends.
             var curIdx = CurrentSelectedLevelField != null ? (int)CurrentSelectedLevelField.GetValue(__instance) : 0;
-            int n = brains.Count;
+            int n = elements.Count;
             // Example with n = 5: down from index 4 gives (4 + 1) % 5 = 0, and up from 0 gives -1,
             // which wraps to 4. A y of exactly 0 selects nothing.
             if (value.y < 0)
@@ -256,7 +256,7 @@ namespace SlipSkidGauntlet.Patches
         {
             foreach (var candidate in Game.GameManager.Players)
             {
-                if ((object)candidate.device == (object)ctx.control.device)
+                if (candidate.device == ctx.control.device)
                     return candidate;
             }
             return null;

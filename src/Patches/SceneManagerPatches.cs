@@ -102,7 +102,7 @@ namespace SlipSkidGauntlet.Patches
 
                 // Calls that arrive during the wait are cancelled too. If there is no handshake
                 // instance to run the coroutine, the start goes ahead vanilla.
-                return _waiting ? false : true;
+                return !_waiting;
             }
 
             System.Collections.Generic.List<Level> picks;
