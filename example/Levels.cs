@@ -4,11 +4,15 @@
  * at the level's origin and running along its forward: a LevelDefinition with its start line, its
  * finish line (with a trigger box) at the road's end, the tiles, a player spawner with a spawn point
  * 5 m past the start, a checkpoint between each two tiles, a floor kill zone and a fog plane. The
- * levels differ in length, heading and height; Mini starts at the world origin, under the local
- * car where it stands.
+ * levels differ in length, heading and height. As the game does, a level loaded as a race's level
+ * (a single load, not an additive one) puts the local car at its spawner's time-trial spawn point,
+ * facing along it, at rest.
  */
 using System;
+using System.Linq;
+using Game;
 using Game.Levels;
+using Player;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using World;
@@ -18,7 +22,10 @@ public static partial class ExampleGame
     /// <summary>Each stock level's road, in StockLevels order: tile count, heading and height.</summary>
     private static readonly (int Tiles, float Yaw, float Height)[] Roads = { (4, 0f, 0f), (6, 90f, 5f), (5, 180f, -8f), (3, 270f, 2f) };
 
-    /// <summary>Fills a stock level's scene as it loads (sceneLoaded handler); other scenes stay as they are.</summary>
+    /// <summary>
+    /// Fills a stock level's scene as it loads (sceneLoaded handler) and, on a single load, puts the
+    /// local car at its spawn; other scenes stay as they are.
+    /// </summary>
     private static void FillLevel(Scene scene, LoadSceneMode mode)
     {
         int i = Array.FindIndex(StockLevels, name => SceneName(name) == scene.name);
@@ -46,10 +53,19 @@ public static partial class ExampleGame
                 def.checkpoints.Add(checkpoint);
             }
         }
-        Add("Spawner", 0f, 0f, 0f).AddComponent<RandomPositionPlayerSpawner>().spawnPoints.Add(Add("Spawn", 0f, 0.5f, 5f).transform);
+        var spawner = Add("Spawner", 0f, 0f, 0f).AddComponent<RandomPositionPlayerSpawner>();
+        spawner.spawnPoints.Add(Add("Spawn", 0f, 0.5f, 5f).transform);
         Add("Floor", 0f, -30f, 0f).AddComponent<KillZone>();
         def.fogPlane = Add("Fog", 0f, -10f, 0f).transform;
         root.transform.SetPositionAndRotation(new Vector3(0f, Roads[i].Height, 0f), Quaternion.Euler(0f, Roads[i].Yaw, 0f));
+
+        // Segments loaded additively for a run place nobody.
+        if (mode != LoadSceneMode.Single) return;
+        var spawn = spawner.GetSpawnPointTimeTrial();
+        foreach (var player in PlayerManager.instance.players.Where(p => p.type == PlayerData.PlayerType.LOCAL_PLAYER))
+        {
+            player.playerNetworking.carController.Teleport(spawn.position, spawn.rotation, spawn.forward, Vector3.zero, Vector3.zero);
+        }
 
         GameObject Add(string name, float x, float y, float z, GameObject go = null)
         {

@@ -135,8 +135,9 @@ namespace SlipSkidGauntlet.Tests
             var portal = Portal(d);
             var car = Car();
 
+            // The car was first seen at Mini's spawn, where the race put it.
             Drop(car, new Vector3(0f, -30f, 0f));
-            Near(Vector3.zero, car.sphereRigidbody.position);
+            Near(new Vector3(0f, 0.5f, 5f), car.sphereRigidbody.position);
             Assert.Equal(Vector3.zero, car.sphereRigidbody.velocity);
 
             // A road's portal only records the car that enters it.
